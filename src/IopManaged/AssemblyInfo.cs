@@ -1,0 +1,6 @@
+using System.Reflection;
+using Autodesk.InventorBuilder;
+
+[assembly: AssemblyVersion(VersionInfo.AssemblyVersion)]
+[assembly: AssemblyFileVersion(VersionInfo.AssemblyVersion)]
+[assembly: AssemblyCopyright(VersionInfo.CopyRightFrom2024)]

@@ -1,0 +1,82 @@
+// Stand-in for the host's GBClassLib: the requests that the BOM editor sends to the host.
+namespace GBClassLib
+{
+    public interface IGlobalBOMMessage
+    {
+        bool AddBOMOverride(int nTab, int[] path, string param, string val, long time, int[] srcMaterialPath);
+        bool SetRollupDisplayFilter(int nPane, int nDisplay);
+        bool RefreshViewData(int schemeIdIndex);
+        bool CanRenumber(int schemeIdIndex, int[][] selOrderPath);
+        bool RenumberItem(int nTab, int[] path, int[] rowIndices, int[] rowItemIds, bool bAllRows, string startValue, string increment, int iLocked);
+        void SetCalculateMassProperties(bool bCalc);
+        void UpdateMassProperties();
+        void CreateVirtualComponent(nint bom_editor_window);
+        bool DeleteOverrides(int nTab, int[][] paths, string[] names, bool bRecursive);
+        bool CanOverride(int nTab, int[] path);
+        bool CreateOverrides(int nTab, int[][] paths, string[] names, int[] types, bool bRecursive);
+        void GetPassivePaths(int nTab, int[] path, out string paths);
+        int DoBOMSettings(nint bom_editor_window, int nTab);
+        void ExportBOMData(int nTab, string[] structuredFields, string[] partsonlyFields, nint bom_editor_window);
+        void InsertBOMDataIntoNB(int nTab, string[] structuredFields, string[] partsonlyFields, nint bom_editor_window);
+        bool EnableBOMView(int schemeIdIndex, int nEnable);
+        bool InitUnitPopup(int schemeIdIndex, int[] path);
+        bool InitParamPopup(int schemeIdIndex, int[] path);
+        bool InitMaterialDropDown(int schemeIdIndex, int[] path);
+        bool InitAppearanceDropDown(int schemeIdIndex, int[] path);
+        bool IsBOMViewEnabled(int schemeIdIndex);
+        bool AddCustomIPropColumn(string colname, int propID, int nType, int nTab, int iVisible);
+        void AddCustomIPropColumnsToBOM(int nTab);
+        bool ClearCustomIPropColumnsCache();
+        string LoadResourceString(uint resID);
+        bool SetItemState(int nTab, int[] path, uint expand, uint state);
+        void BOMInitializationFinished();
+        bool CanBOMViewBeDisabled(nint bom_editor_window);
+        int CheckReadOnlyProp(int nTab, int[] path, string param);
+        int CheckInvalidMaterial(int nTab, int[] path, string val, int[] materialPath);
+        int CheckCustomIPropertyReadOnly(int nTab, int[] path);
+        bool AddCustomIProperty(int nTab, int[] path, string param);
+        void UpdateViewProperties(int nTab, nint bom_editor_window);
+        bool SetDetailId(int nTab, int[] path, string val);
+        bool LockDetailId(int nTab, int[] path, int iLock);
+        bool PrepareSort(string[] field_names, int schemeIdIndex, nint bom_editor_window);
+        int CompareValues(int nTab, string value1, string value2, string param);
+        int CompareNumericCustomIProperty(string value1, string value2);
+        bool ReorderItem(int nTab, int[] path, uint[] rowIndices, uint[] rowItemIds);
+        int PrepareRenumber(int nTab, int allRows, int[] path, nint bom_editor_window, out bool newAllRows, out string startvalue, out int increment);
+        int CanEnableShowModelData(int nTab, int[] path);
+        bool ShowModelData(int nTab, int[] path);
+        bool ClearModelData();
+        bool UpdateRow(int nSchemeIdIndex, int[] path, int schemeNeedUpdate, int nTab);
+        bool IsFactoryBOM();
+        bool IsiComponentFactoryBOM();
+        bool SetRowMerge(nint bom_editor_window);
+        bool GetNextFactoryMember(int pos, out string memberName);
+        bool GetActiveFactoryMember(out string memberName);
+        bool IsFactoryMemberColumnName(string internalFieldName);
+        bool IsValidFactoryMemberColumnName(string internalFieldName);
+        void RestoreStdQtyColumns(int schemeIdIndex, int itemQtyVisiblePos, int totalQtyVisiblePos);
+        void AddAssmFactoryMemberColumns(int schemeIdIndex, int itemQtyVisiblePos, int totalQtyVisiblePos);
+        void SetStdColumnVisibility(int nTab, string fieldName, int visibleIndex);
+        int ChangeColumnVisibility(int nTab, string fieldName, int visibleIndex, int customIProp);
+        bool PopulateColumnValue(int nTab, int[] path, string fieldName, int customIProp);
+        void ExpandItem(int nTab, int[] path, bool useModelData);
+        int Formula(int nTab, int[] path, string fieldName, int customIProp, out string formula);
+        int BuildFormula(int nTab, int[] path, bool bIsOverride, string fieldName, out string formula, nint bom_editor_window);
+        int DoBOMErrorPrompt(int errorId);
+        void SuspendBOMRequestRefresh(bool suspend);
+        void Terminate();
+        void BuildSelection(int nTab, int[] path, int[] parentPath);
+        void EndBuildSelection();
+        void ClearSelection();
+        bool CanOpenComponent(int nTab, int[] path);
+        void OpenComponents(int nTab, int[][] Paths);
+        void ImportLayouts(nint bom_editor_window);
+        void ExportLayouts(nint bom_editor_window);
+        bool IsLWResolvedState();
+        void ShowHelpInfo();
+        void RequestCustomContextMenu(int nTab, int[][] Paths);
+        void ExecuteCustomContextMenuItem(int nTab, int[][] Paths, string contextMenuItemName);
+        bool IsRowMergeEnabled();
+        string GetRegistrySystemPreferencesKeyString();
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Autodesk.Inventor.IPC;
+using Autodesk.IopManaged;
+using Xunit;
+
+namespace IopManaged.Tests
+{
+    public class StartTests
+    {
+        [Theory]
+        [InlineData("IOPxBOMEditor")]
+        [InlineData("GlobalBOMMessages")]
+        [InlineData("IOPxXtraTreeList")]
+        [InlineData("IOPxValueListEditor")]
+        public void EachEndpointOpensByNameAfterInitialize(string name)
+        {
+            Assert.True(ModuleInterface.Initialize());
+            Assert.NotNull(new Host(name).Endpoint);
+        }
+
+        [Fact]
+        public void AnUnknownNameFails()
+        {
+            ModuleInterface.Initialize();
+            Assert.Throws<KeyNotFoundException>(() => CommTermFactory.Open("NoSuchEndpoint", null));
+        }
+
+        [Fact]
+        public void AnUnknownMessageFails()
+        {
+            Assert.Throws<MissingMethodException>(() => new Host("IOPxBOMEditor").Send("NoSuchMessage"));
+        }
+
+        [Fact]
+        public void TheAssemblyCarriesTheVersionAndCopyright()
+        {
+            Assembly assembly = typeof(ModuleInterface).Assembly;
+            Assert.Equal(new Version(29, 0, 16200, 0), assembly.GetName().Version);
+            Assert.Equal("Copyright © 2024 Autodesk, Inc.", assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright);
+        }
+    }
+}
