@@ -432,7 +432,7 @@ namespace Autodesk.IopManaged
             replies.Write(names.Length);
             foreach (string name in names)
             {
-                replies.Write(name);
+                replies._WriteString(name);
             }
         }
         
