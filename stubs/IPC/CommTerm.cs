@@ -170,7 +170,7 @@ namespace Autodesk.Inventor.IPC
             return items;
         }
 
-        internal static void _WriteValue(BinaryWriter writer, object value)
+        public static void _WriteValue(BinaryWriter writer, object value)
         {
             switch (value)
             {

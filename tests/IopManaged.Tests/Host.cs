@@ -36,28 +36,13 @@ namespace IopManaged.Tests
         public BinaryReader Send(string message, params object[] arguments)
             => new BinaryReader(new MemoryStream(Endpoint.Transfer(message, Bytes(arguments))));
 
-        /// <summary>Writes values in the wire format; an Action writes itself.</summary>
+        /// <summary>Writes values in the wire format.</summary>
         public static byte[] Bytes(params object[] values)
         {
             var buffer = new MemoryStream();
             var writer = new BinaryWriter(buffer);
             foreach (object value in values)
-            {
-                switch (value)
-                {
-                    case Action<BinaryWriter> write: write(writer); break;
-                    case string s: writer._WriteString(s); break;
-                    case bool b: writer.Write(b); break;
-                    case byte b: writer.Write(b); break;
-                    case int i: writer.Write(i); break;
-                    case uint u: writer.Write(u); break;
-                    case long l: writer.Write(l); break;
-                    case ulong u: writer.Write(u); break;
-                    case float f: writer.Write(f); break;
-                    case double d: writer.Write(d); break;
-                    default: throw new ArgumentException(value?.GetType().Name);
-                }
-            }
+                BufferService_Extension._WriteValue(writer, value);
             return buffer.ToArray();
         }
     }
