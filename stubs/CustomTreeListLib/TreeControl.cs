@@ -49,12 +49,14 @@ namespace CustomTreeListLib
 
         readonly Grid grid = new Grid();
         readonly TextBox find = new TextBox { Dock = DockStyle.Top, Visible = false };
+        readonly ContextMenuStrip cellMenu = new ContextMenuStrip(), columnMenu = new ContextMenuStrip();
+        readonly ToolStripMenuItem ascending, descending, chooser;
         readonly Dictionary<int, Node> nodes = new Dictionary<int, Node>();
         readonly Dictionary<int, (int Image, int Type, Size Size)> images = new Dictionary<int, (int, int, Size)>();
         // Switches whose numbers or effects the callers do not tell, kept as they were set.
         readonly Dictionary<string, object> settings = new Dictionary<string, object>();
         HashSet<int> savedExpanded = new HashSet<int>();
-        int nextId, levelWidth = 16, focused = -1;
+        int nextId, levelWidth = 16, focused = -1, menuRow = -1, menuCol = -1;
         string delimiter = ";", keyField = "";
 
         public TreeControl()
@@ -67,6 +69,182 @@ namespace CustomTreeListLib
             grid.EnableHeadersVisualStyles = false;
             Controls.Add(grid);
             Controls.Add(find);
+            Item(cellMenu, "Copy", CustomEventType.CopyTable).ShortcutKeyDisplayString = "Ctrl+C";
+            Item(cellMenu, "Paste", CustomEventType.PasteData).ShortcutKeyDisplayString = "Ctrl+V";
+            Item(cellMenu, "Paste Table", CustomEventType.PasteTable).ShortcutKeyDisplayString = "Ctrl+Shift+V";
+            ascending = Item(columnMenu, "Sort Ascending", () => Sort(menuCol, true));
+            descending = Item(columnMenu, "Sort Descending", () => Sort(menuCol, false));
+            chooser = Item(columnMenu, "Column Chooser", CreateColumnCustomization);
+            Item(columnMenu, "Insert Column", CustomEventType.InsertColumn);
+            Item(columnMenu, "Delete Column", CustomEventType.DeleteColumn);
+            columnMenu.Opening += (s, e) =>
+            {
+                ascending.Visible = descending.Visible = Setting("SortItems", true) && menuCol >= 0 && CO(menuCol).Sort;
+                ascending.Enabled = Setting("SortAscending", true);
+                descending.Enabled = Setting("SortDescending", true);
+                chooser.Visible = Setting("CustomizationMenu", true);
+                chooser.Text = Setting("CustomMenuName", "Column Chooser");
+            };
+            find.TextChanged += (s, e) => FilterNodes();
+            grid.CellFormatting += FormatCell;
+            grid.CellPainting += PaintCell;
+            grid.KeyDown += OnKeyDown;
+            grid.CurrentCellChanged += (s, e) =>
+            {
+                var data = new FocusedRowChangedData { oldRowId = focused, newRowId = GetFocusedRow() };
+                focused = data.newRowId;
+                if (data.oldRowId != data.newRowId)
+                    Raise(CustomEventType.FocusedRowChanged, data);
+            };
+            grid.ColumnWidthChanged += (s, e) => Raise(CustomEventType.ColumnWidthChanged, EventArgs.Empty);
+            grid.CellBeginEdit += (s, e) => Raise(CustomEventType.CellEditForEditing, new CellPosition { row = Id(e.RowIndex), column = e.ColumnIndex });
+            grid.CellClick += (s, e) => Raise(CustomEventType.Click, new CellPosition { row = Id(e.RowIndex), column = e.ColumnIndex });
+            grid.MouseClick += (s, e) => Raise(CustomEventType.MouseClick, new MousePositionData { mouseX = e.X + grid.Left, mouseY = e.Y + grid.Top });
+            grid.MouseMove += (s, e) => Raise(CustomEventType.MouseMove, new MousePositionData { mouseX = e.X + grid.Left, mouseY = e.Y + grid.Top });
+            // Mono also reports layout passes as scrolls, with an old value of -1.
+            grid.Scroll += (s, e) =>
+            {
+                if (e.OldValue >= 0)
+                    Raise(e.ScrollOrientation == ScrollOrientation.VerticalScroll ? CustomEventType.ScrollbarDrag : CustomEventType.HScrollbarDrag, EventArgs.Empty);
+            };
+            grid.MouseDoubleClick += (s, e) =>
+            {
+                var hit = grid.HitTest(e.X, e.Y);
+                if (e.Button == MouseButtons.Left)
+                    Raise(CustomEventType.CellLeftMouseDoubleClickCell, new CellLeftDoubleClickData { mouseX = e.X + grid.Left, mouseY = e.Y + grid.Top, nodeId = Id(hit.RowIndex), columnIndex = hit.ColumnIndex });
+            };
+            grid.MouseDown += (s, e) =>
+            {
+                var hit = grid.HitTest(e.X, e.Y);
+                if (hit.Type == DataGridViewHitTestType.ColumnHeader)
+                    grid.AllowUserToOrderColumns = CO(hit.ColumnIndex).CanMove;
+                if (e.Button != MouseButtons.Right)
+                    return;
+                menuRow = Id(hit.RowIndex);
+                menuCol = hit.ColumnIndex;
+                Raise(CustomEventType.CellRightMouseDown, new CellRightClickData { mouseX = e.X + grid.Left, mouseY = e.Y + grid.Top, customButtons = e.Button, nodeId = menuRow, columnIndex = menuCol });
+                (hit.Type == DataGridViewHitTestType.ColumnHeader ? columnMenu : cellMenu).Show(grid, e.Location);
+            };
+            // A click on the tree column's expander opens or closes the node; a header click sorts.
+            grid.CellMouseClick += (s, e) =>
+            {
+                if (e.RowIndex < 0 || e.Button != MouseButtons.Left || grid.Columns[e.ColumnIndex] != ShownCols.FirstOrDefault())
+                    return;
+                var n = N(grid.Rows[e.RowIndex]);
+                if (e.X >= n.Level * levelWidth && e.X < (n.Level + 1) * levelWidth)
+                    Expand(n, !n.Expanded);
+            };
+            grid.ColumnHeaderMouseClick += (s, e) =>
+            {
+                if (e.Button == MouseButtons.Left && CO(e.ColumnIndex).Sort)
+                    Sort(e.ColumnIndex, grid.Columns[e.ColumnIndex].HeaderCell.SortGlyphDirection != SortOrder.Ascending);
+            };
+        }
+
+        ToolStripMenuItem Item(ContextMenuStrip menu, string text, Action action)
+        {
+            var item = new ToolStripMenuItem(text);
+            item.Click += (s, e) => action();
+            menu.Items.Add(item);
+            return item;
+        }
+
+        ToolStripMenuItem Item(ContextMenuStrip menu, string text, CustomEventType type) => Item(menu, text, () => Raise(type, new CellPosition { row = menuRow, column = menuCol }));
+        T Setting<T>(string key, T fallback) => settings.TryGetValue(key, out object value) ? (T)value : fallback;
+        int Id(int index) => index < 0 ? -1 : N(grid.Rows[index]).Id;
+
+        void OnKeyDown(object sender, KeyEventArgs e)
+        {
+            menuRow = GetFocusedRow();
+            menuCol = GetFocusedCol();
+            if (menuRow >= 0 && e.KeyCode is Keys.Add or Keys.Oemplus or Keys.Subtract or Keys.OemMinus)
+                Expand(N(menuRow), e.KeyCode is Keys.Add or Keys.Oemplus);
+            else if (e.Control && e.KeyCode == Keys.C)
+                Raise(CustomEventType.CopyTable, new CellPosition { row = menuRow, column = menuCol });
+            else if (e.Control && e.KeyCode == Keys.V)
+                Raise(e.Shift ? CustomEventType.PasteTable : CustomEventType.PasteData, new CellPosition { row = menuRow, column = menuCol });
+            else
+                return;
+            e.Handled = true;
+        }
+
+        // Sorts the siblings under each node by the column's texts, keeping every subtree under its node.
+        void Sort(int col, bool up)
+        {
+            var kids = grid.Rows.Cast<DataGridViewRow>().ToLookup(r => N(r).Parent);
+            var order = new List<DataGridViewRow>();
+            void Walk(int parent)
+            {
+                foreach (var r in up ? kids[parent].OrderBy(r => CellText(r.Cells[col])) : kids[parent].OrderByDescending(r => CellText(r.Cells[col])))
+                {
+                    order.Add(r);
+                    Walk(N(r).Id);
+                }
+            }
+            Walk(-1);
+            int focus = GetFocusedRow();
+            grid.Rows.Clear();
+            grid.Rows.AddRange(order.ToArray());
+            foreach (DataGridViewColumn c in grid.Columns)
+                c.HeaderCell.SortGlyphDirection = c.Index != col ? SortOrder.None : up ? SortOrder.Ascending : SortOrder.Descending;
+            if (focus >= 0)
+                SetFocusedRow(focus);
+        }
+
+        void FormatCell(object sender, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.RowIndex < 0)
+                return;
+            var r = grid.Rows[e.RowIndex];
+            if (r.Cells[e.ColumnIndex].Tag is Cell { Display: { Length: > 0 } d })
+            {
+                e.Value = d;
+                e.FormattingApplied = true;
+            }
+            if (N(r).Shade)
+                e.CellStyle.BackColor = SystemColors.ControlLight;
+            if (!Setting("Highlight", true))
+            {
+                e.CellStyle.SelectionBackColor = e.CellStyle.BackColor;
+                e.CellStyle.SelectionForeColor = e.CellStyle.ForeColor;
+            }
+        }
+
+        // Paints every cell with the style that FormatCell gave it. The tree column's cells are
+        // indented by level, with an expander and room for the picture; drop-down cells get a combo button.
+        void PaintCell(object sender, DataGridViewCellPaintingEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.ColumnIndex < 0)
+                return;
+            var n = N(grid.Rows[e.RowIndex]);
+            var cd = grid.Rows[e.RowIndex].Cells[e.ColumnIndex].Tag as Cell;
+            bool tree = grid.Columns[e.ColumnIndex] == ShownCols.FirstOrDefault(), drop = cd?.DropDown == true;
+            e.Paint(e.ClipBounds, DataGridViewPaintParts.All & ~DataGridViewPaintParts.ContentForeground);
+            var b = e.CellBounds;
+            if (tree)
+            {
+                int x = b.X + n.Level * levelWidth + levelWidth / 2, y = b.Y + b.Height / 2;
+                if (HasKids(n))
+                {
+                    e.Graphics.DrawRectangle(Pens.Gray, x - 4, y - 4, 8, 8);
+                    e.Graphics.DrawLine(Pens.Black, x - 2, y, x + 2, y);
+                    if (!n.Expanded)
+                        e.Graphics.DrawLine(Pens.Black, x, y - 2, x, y + 2);
+                }
+                int left = (n.Level + 1) * levelWidth + (images.TryGetValue(cd?.Pic ?? 0, out var image) ? image.Size.Width : 0);
+                b = new Rectangle(b.X + left, b.Y, b.Width - left, b.Height);
+            }
+            if (drop)
+            {
+                ControlPaint.DrawComboButton(e.Graphics, b.Right - 18, b.Y + 1, 17, b.Height - 3, ButtonState.Normal);
+                b.Width -= 18;
+            }
+            b = new Rectangle(b.X + e.CellStyle.Padding.Left, b.Y, b.Width - e.CellStyle.Padding.Left, b.Height);
+            string align = e.CellStyle.Alignment.ToString();
+            TextRenderer.DrawText(e.Graphics, Convert.ToString(e.FormattedValue), e.CellStyle.Font, b,
+                (e.State & DataGridViewElementStates.Selected) != 0 ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor,
+                TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | (align.EndsWith("Center") ? TextFormatFlags.HorizontalCenter : align.EndsWith("Right") ? TextFormatFlags.Right : 0));
+            e.Handled = true;
         }
 
         Node N(int id) => nodes[id];
@@ -186,7 +364,7 @@ namespace CustomTreeListLib
         {
             var p = parentId < 0 ? null : N(parentId);
             var n = new Node { Id = nextId++, Parent = p?.Id ?? -1, Level = p == null ? 0 : p.Level + 1, Tag = tag ?? IntPtr.Zero, Row = new DataGridViewRow() };
-            n.Expanded = settings.TryGetValue("AutoExpand", out object auto) && (bool)auto;
+            n.Expanded = Setting("AutoExpand", false);
             n.Row.CreateCells(grid);
             n.Row.Tag = n;
             n.Row.Height = grid.RowTemplate.Height;
@@ -235,21 +413,20 @@ namespace CustomTreeListLib
             if (col == null || !images.TryGetValue(CD(C(row, col.Index)).Pic, out var image))
                 return new Rect();
             var b = GetCellBounds(row, col.Index);
-            return new Rect { X = b.X + (N(row).Level + 1) * levelWidth + CO(col).ImageIndent, Y = b.Y + (b.Height - image.Size.Height) / 2, Width = image.Size.Width, Height = image.Size.Height };
+            return new Rect { X = CO(col).PicCenter ? b.X + (b.Width - image.Size.Width) / 2 : b.X + (N(row).Level + 1) * levelWidth + CO(col).ImageIndent, Y = b.Y + (b.Height - image.Size.Height) / 2, Width = image.Size.Width, Height = image.Size.Height };
         }
 
         public int GetNodeCount() => grid.Rows.Count;
         public int GetColumnCount() => grid.Columns.Count;
         public int GetNodeLevel(int row) => N(row).Level;
         public int GetParentNodeId(int row) => N(row).Parent;
-        public int GetFocusedRow() => grid.CurrentCell == null ? -1 : N(grid.Rows[grid.CurrentCell.RowIndex]).Id;
+        public int GetFocusedRow() => Id(grid.CurrentCell?.RowIndex ?? -1);
         public int GetFocusedCol() => grid.CurrentCell?.ColumnIndex ?? -1;
         public int GetColByPoint(int x, int y) => grid.HitTest(x - grid.Left, y - grid.Top).ColumnIndex;
 
         public int GetRowByPoint(int x, int y)
         {
-            int i = grid.HitTest(x - grid.Left, y - grid.Top).RowIndex;
-            return i < 0 ? -1 : N(grid.Rows[i]).Id;
+            return Id(grid.HitTest(x - grid.Left, y - grid.Top).RowIndex);
         }
 
         public int GetNextVisibleColumnIndex(int col) => ShownCols.FirstOrDefault(c => c.DisplayIndex > grid.Columns[col].DisplayIndex)?.Index ?? -1;
@@ -272,7 +449,19 @@ namespace CustomTreeListLib
             grid.InvalidateCell(C(row, col));
         }
 
-        public void FilterNodes() => throw new NotImplementedException();
+        // A node fits when one of its cells' texts holds the find box's text, ignoring case; a host
+        // that handles the event has set the node's visibility itself.
+        public void FilterNodes()
+        {
+            foreach (var n in nodes.Values.OrderBy(n => n.Row.Index).ToList())
+            {
+                var data = new FilterNodeData { nodeId = n.Id, fitsFilter = n.Row.Cells.Cast<DataGridViewCell>().Any(c => CellText(c).IndexOf(find.Text, StringComparison.CurrentCultureIgnoreCase) >= 0) };
+                Raise(CustomEventType.FilterNode, data);
+                if (!data.Handled)
+                    n.Hidden = !data.fitsFilter;
+            }
+            ShowRows();
+        }
 
         public int GetTopVisibleNodeIndex()
         {
@@ -303,8 +492,9 @@ namespace CustomTreeListLib
         public void SetColumnFixedLeft(int col, bool fixedLeft)
         {
             var c = grid.Columns[col];
+            var order = grid.Columns.Cast<DataGridViewColumn>().Where(x => x.Frozen && x != c).OrderBy(x => x.DisplayIndex).ToList();
             if (fixedLeft)
-                c.DisplayIndex = grid.Columns.Cast<DataGridViewColumn>().Count(x => x.Frozen && x != c);
+                Arrange(order.Append(c).ToList());
             c.Frozen = fixedLeft;
         }
 
@@ -433,40 +623,88 @@ namespace CustomTreeListLib
             return next?.Level == n.Level ? next.Id : -1;
         }
 
-        public void SetCellAlignCenter(int row, int col) => throw new NotImplementedException();
-        public void SetColumnHeaderAlignCenter(int col) => throw new NotImplementedException();
-        public void EnableColumnSort(int col, bool enable) => throw new NotImplementedException();
-        public void SetRowForeColor(int row, int color) => throw new NotImplementedException();
-        public void SetViewOptions(int option, bool enabled) => throw new NotImplementedException();
-        public void EnableColumnCustomizationMenu(bool enable) => throw new NotImplementedException();
-        public void SetRowFontBold(int row, bool bold) => throw new NotImplementedException();
-        public void SetRowShadeStyle(int row, bool shade) => throw new NotImplementedException();
-        public void EnableRowSelectHighLight(bool enable) => throw new NotImplementedException();
-        public void DisableColumnAutoWidth(bool disableAutoWidth) => throw new NotImplementedException();
-        public void CreateColumnCustomization() => throw new NotImplementedException();
-        public void SetColumnVisibleIndex(int col, int visibleIndex) => throw new NotImplementedException();
-        public void ExportDataToTxt(string fileName) => throw new NotImplementedException();
-        public void ShowRowIndicator(bool show) => throw new NotImplementedException();
-        public void SetColPicHCenter(int col, bool center) => throw new NotImplementedException();
-        public void EnableSortAsendingMenu(bool enable) => throw new NotImplementedException();
-        public void EnableSortDesndingMenu(bool enable) => throw new NotImplementedException();
-        public void MakeEmptySpaceTransparent(bool transparent) => throw new NotImplementedException();
-        public void SaveExpandedState() => throw new NotImplementedException();
-        public void RestoreExpandedState() => throw new NotImplementedException();
-        public void SetFontUnderLine(int row, int col, bool underline) => throw new NotImplementedException();
-        public void SetLookStyle(int style) => throw new NotImplementedException();
-        public void SetCellStateImage(int row, int col, int id) => throw new NotImplementedException();
-        public void SetColumnCustomMenuName(string name) => throw new NotImplementedException();
-        public void SetColumnCustomFormName(string name) => throw new NotImplementedException();
-        public void ShowContextMenuSortItems(bool show) => throw new NotImplementedException();
-        public void SetStylesColumnMenu(bool styles) => throw new NotImplementedException();
-        public void SetCustomEqnStyleColMenu(bool style) => throw new NotImplementedException();
-        public void SetColumnOptions(int col, int option, bool enabled) => throw new NotImplementedException();
-        public void SetAlwaysCustomDrawNodeCell() => throw new NotImplementedException();
-        public void SetSupportLocalizeFromClient(bool support) => throw new NotImplementedException();
-        public void EnableFind() => throw new NotImplementedException();
-        public bool IsFindTextEmpty() => throw new NotImplementedException();
-        public bool IsFindPanelHasFocus() => throw new NotImplementedException();
+        public void SetCellAlignCenter(int row, int col) => C(row, col).Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
+        public void SetColumnHeaderAlignCenter(int col) => HeaderStyle(col).Alignment = DataGridViewContentAlignment.MiddleCenter;
+        public void EnableColumnSort(int col, bool enable) => CO(col).Sort = enable;
+        public void SetRowForeColor(int row, int color) => R(row).DefaultCellStyle.ForeColor = Argb(color);
+        public void SetViewOptions(int option, bool enabled) => settings["ViewOption" + option] = enabled;
+        public void EnableColumnCustomizationMenu(bool enable) => settings["CustomizationMenu"] = enable;
+        public void SetRowFontBold(int row, bool bold) => R(row).DefaultCellStyle.Font = F(RowF(row), style: With(RowF(row).Style, FontStyle.Bold, bold));
+
+        public void SetRowShadeStyle(int row, bool shade)
+        {
+            N(row).Shade = shade;
+            grid.InvalidateRow(R(row).Index);
+        }
+
+        public void EnableRowSelectHighLight(bool enable)
+        {
+            settings["Highlight"] = enable;
+            grid.Invalidate();
+        }
+
+        public void DisableColumnAutoWidth(bool disableAutoWidth) => grid.AutoSizeColumnsMode = disableAutoWidth ? DataGridViewAutoSizeColumnsMode.None : DataGridViewAutoSizeColumnsMode.Fill;
+
+        // Shows the customization form: a list of the columns whose checks show or hide them.
+        public void CreateColumnCustomization()
+        {
+            var list = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true };
+            foreach (DataGridViewColumn c in grid.Columns)
+                list.Items.Add(c.HeaderText, c.Visible);
+            list.ItemCheck += (s, e) => grid.Columns[e.Index].Visible = e.NewValue == CheckState.Checked;
+            var form = new Form { Text = Setting("CustomFormName", "Customization"), FormBorderStyle = FormBorderStyle.SizableToolWindow, ShowInTaskbar = false };
+            form.Controls.Add(list);
+            form.Show(FindForm());
+        }
+
+        // A negative visible index hides the column.
+        public void SetColumnVisibleIndex(int col, int visibleIndex)
+        {
+            var c = grid.Columns[col];
+            var order = ShownCols.Where(x => x != c).ToList();
+            c.Visible = visibleIndex >= 0;
+            order.Insert(Math.Min(Math.Max(visibleIndex, 0), order.Count), c);
+            Arrange(order);
+        }
+
+        // Puts the columns in this display order, the columns left out after them, by moving each to
+        // the end in turn: .NET shifts the others then, Mono only re-sorts, so it needs an index past the end.
+        void Arrange(List<DataGridViewColumn> order)
+        {
+            order.AddRange(grid.Columns.Cast<DataGridViewColumn>().Where(x => !order.Contains(x)).OrderBy(x => x.DisplayIndex).ToList());
+            foreach (var c in order)
+                c.DisplayIndex = Type.GetType("Mono.Runtime") != null ? order.Count : order.Count - 1;
+        }
+
+        // The visible columns, in display order.
+        public void ExportDataToTxt(string fileName) => File.WriteAllLines(fileName, ShownRows.Select(r => string.Join("\t", ShownCols.Select(c => CellText(r.Cells[c.Index])))));
+        public void ShowRowIndicator(bool show) => grid.RowHeadersVisible = show;
+        public void SetColPicHCenter(int col, bool center) => CO(col).PicCenter = center;
+        public void EnableSortAsendingMenu(bool enable) => settings["SortAscending"] = enable;
+        public void EnableSortDesndingMenu(bool enable) => settings["SortDescending"] = enable;
+        public void MakeEmptySpaceTransparent(bool transparent) => grid.BackgroundColor = transparent ? BackColor : SystemColors.AppWorkspace;
+        public void SaveExpandedState() => savedExpanded = new HashSet<int>(nodes.Values.Where(n => n.Expanded).Select(n => n.Id));
+
+        public void RestoreExpandedState()
+        {
+            foreach (var n in nodes.Values.ToList())
+                Expand(n, savedExpanded.Contains(n.Id));
+        }
+
+        public void SetFontUnderLine(int row, int col, bool underline) => C(row, col).Style.Font = F(CellF(row, col), style: With(CellF(row, col).Style, FontStyle.Underline, underline));
+        public void SetLookStyle(int style) => settings["LookStyle"] = style;
+        public void SetCellStateImage(int row, int col, int id) => CD(C(row, col)).State = id;
+        public void SetColumnCustomMenuName(string name) => settings["CustomMenuName"] = name;
+        public void SetColumnCustomFormName(string name) => settings["CustomFormName"] = name;
+        public void ShowContextMenuSortItems(bool show) => settings["SortItems"] = show;
+        public void SetStylesColumnMenu(bool styles) => settings["StylesColumnMenu"] = styles;
+        public void SetCustomEqnStyleColMenu(bool style) => settings["CustomEqnStyleColMenu"] = style;
+        public void SetColumnOptions(int col, int option, bool enabled) => CO(col).Options[option] = enabled;
+        public void SetAlwaysCustomDrawNodeCell() => settings["AlwaysCustomDrawNodeCell"] = true;
+        public void SetSupportLocalizeFromClient(bool support) => settings["SupportLocalizeFromClient"] = support;
+        public void EnableFind() => find.Visible = true;
+        public bool IsFindTextEmpty() => find.Text.Length == 0;
+        public bool IsFindPanelHasFocus() => find.Focused;
 
         public void SetRowHeight(int height)
         {
@@ -475,7 +713,7 @@ namespace CustomTreeListLib
                 r.Height = height;
         }
 
-        public void SetUIScaleFactor(double xScale, double yScale) => throw new NotImplementedException();
+        public void SetUIScaleFactor(double xScale, double yScale) => Scale(new SizeF((float)xScale, (float)yScale));
         public void SetIndicatorWidth(int width) => grid.RowHeadersWidth = width;
         public void SetTreeLevelWidth(int width)
         {
