@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using Autodesk.Inventor.IPC;
 using Autodesk.IopManaged;
 using CustomTreeListLib;
@@ -17,6 +17,8 @@ namespace IopManaged.Tests
     {
         readonly Host bom = new Host("IOPxBOMEditor"), back = new Host("GlobalBOMMessages");
 
+        void Init() => bom.Send("Initialize", 1033, 1.0, 1.0);
+        int View(string name) => Int("CreateView", name, "Arial", 9f, 1);
         int Int(string message, params object[] args) => bom.Send(message, args).ReadInt32();
         bool Bool(string message, params object[] args) => bom.Send(message, args).ReadBoolean();
 
@@ -24,8 +26,8 @@ namespace IopManaged.Tests
         // rows Asm (10) and under it Bolt (11) and Nut (12).
         void Filled()
         {
-            bom.Send("Initialize", 1033, 1.0, 1.0);
-            bom.Send("CreateView", "Structured", "Arial", 9f, 1);
+            Init();
+            View("Structured");
             bom.Send("BeginAddingColumns");
             foreach (var (field, shown) in new[] { ("Part", "1"), ("Qty", "1"), ("Note", "0") })
                 bom.Send("AddColumn", field, "0", field + " caption", shown, "0");
@@ -72,10 +74,10 @@ namespace IopManaged.Tests
         public void InitializeSwitchesTheUICultureUninitializeRestoresItAndNothingElseWorksOutside()
         {
             int before = Thread.CurrentThread.CurrentUICulture.LCID;
-            Assert.Throws<ArgumentNullException>(() => bom.Send("CreateView", "Structured", "Arial", 9f, 1));
+            Assert.Throws<ArgumentNullException>(() => View("Structured"));
             bom.Send("Initialize", before == 1031 ? 1036 : 1031, 1.0, 1.0);
             Assert.Equal(before == 1031 ? 1036 : 1031, Thread.CurrentThread.CurrentUICulture.LCID);
-            Assert.Equal(0, Int("CreateView", "Structured", "Arial", 9f, 1));
+            Assert.Equal(0, View("Structured"));
             bom.Send("Uninitialize");
             Assert.Equal(before, Thread.CurrentThread.CurrentUICulture.LCID);
             Assert.Throws<ArgumentNullException>(() => bom.Send("GetSelectedTab"));
@@ -84,8 +86,8 @@ namespace IopManaged.Tests
         [Fact]
         public void ViewsAndColumns()
         {
-            bom.Send("Initialize", 1033, 1.0, 1.0);
-            Assert.Equal(0, Int("CreateView", "Structured", "Arial", 9f, 1));
+            Init();
+            Assert.Equal(0, View("Structured"));
             Assert.Equal(0, Int("BeginAddingColumns"));
             Assert.Equal(0, Int("AddColumn", "Part", "0", "Part Number", "1", "0"));
             Assert.Equal(1, Int("AddColumn", "Qty", "1", "QTY", "true", "0"));
@@ -102,7 +104,7 @@ namespace IopManaged.Tests
             Assert.Equal(1, Int("EnableView", 1, "Parts", 1));
             Assert.Equal(0, Int("EnableView", 2, "None", 1));
             bom.Send("RegisterViewColumns", 0);
-            Assert.Equal(2, Int("CreateView", "Third", "Arial", 9f, 1));
+            Assert.Equal(2, View("Third"));
             Assert.Equal(new[] { "Part", "Qty", "M2" }, Used(2));
             // The host takes M1 and M2 as factory member columns and only M1 as still valid.
             back.Answer = (message, input) => Host.Bytes(message == "IsFactoryMemberColumnName" ? input._ReadString().StartsWith("M") : input._ReadString() == "M1");
@@ -141,26 +143,13 @@ namespace IopManaged.Tests
         [Fact]
         public void PickListsAreKept()
         {
-            bom.Send("Initialize", 1033, 1.0, 1.0);
+            Init();
             foreach (string kind in new[] { "Unit", "Parameter" })
-            {
-                Assert.Equal(0, Int($"Begin{kind}Category", "Length"));
-                Assert.Equal(1, Int($"Add{kind}", "millimeter", "mm"));
-                Assert.Equal(2, Int($"Add{kind}", "inch", "in"));
-                Assert.Equal(2, Int($"End{kind}Category"));
-                Assert.Equal(1, Int($"Begin{kind}Category", "Mass"));
-                Assert.Equal(2, Int($"Clear{kind}s"));
-            }
-            foreach (string kind in new[] { "Materials", "Appearance" })
-            {
-                Assert.Equal(0, Int($"Begin{kind}"));
-                Assert.Equal(1, Int($"Add{kind.TrimEnd('s')}", "Steel"));
-                Assert.Equal(2, Int($"Add{kind.TrimEnd('s')}", "Copper"));
-                Assert.Equal(2, Int($"End{kind}"));
-                Assert.Equal(2, Int($"Begin{kind}"));
-            }
-            Assert.Equal(1, Int("AddCustomIProp", "Vendor", 2, 30));
-            Assert.Equal(2, Int("AddCustomIProp", "Cost", 3, 5));
+                Assert.Equal(new[] { 0, 1, 2, 2, 1, 2 }, new[] { Int($"Begin{kind}Category", "Length"), Int($"Add{kind}", "mm", "x"),
+                    Int($"Add{kind}", "in", "y"), Int($"End{kind}Category"), Int($"Begin{kind}Category", "Mass"), Int($"Clear{kind}s") });
+            foreach (var (begin, add, end) in new[] { ("BeginMaterials", "AddMaterial", "EndMaterials"), ("BeginAppearance", "AddAppearance", "EndAppearance") })
+                Assert.Equal(new[] { 0, 1, 2, 2, 2 }, new[] { Int(begin), Int(add, "Steel"), Int(add, "Copper"), Int(end), Int(begin) });
+            Assert.Equal(new[] { 1, 2 }, new[] { Int("AddCustomIProp", "Vendor", 2, 30), Int("AddCustomIProp", "Cost", 3, 5) });
             bom.Send("Uninitialize");
         }
 
@@ -179,15 +168,10 @@ namespace IopManaged.Tests
                 bom.Send("TerminateGlobalBOM");
                 Assert.False(Editor().Visible);
             }
-            bom.Send("Initialize", 1033, 1.0, 1.0);
+            Init();
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             bool shown = false;
-            timer.Tick += (sender, e) =>
-            {
-                timer.Stop();
-                shown = Editor().Visible;
-                bom.Send("TerminateGlobalBOM");
-            };
+            timer.Tick += (sender, e) => { timer.Stop(); shown = Editor().Visible; bom.Send("TerminateGlobalBOM"); };
             timer.Start();
             Assert.Equal((int)DialogResult.Cancel, Int("LaunchGlobalBOM", "BOM", 1, 0L));
             Assert.True(shown);
@@ -198,7 +182,7 @@ namespace IopManaged.Tests
         public void BestFitAndTheTreeLookReachEveryView()
         {
             Filled();
-            bom.Send("CreateView", "Parts Only", "Arial", 9f, 1);
+            View("Parts Only");
             bom.Send("BeginView", 0);
             Item("Long", "", 20, new string('W', 60));
             bom.Send("EndView");
@@ -224,8 +208,7 @@ namespace IopManaged.Tests
             Filled();
             byte[] saved = Save(0);
             BinaryReader changed = bom.Send("LayoutChanged", 0);
-            Assert.False(changed.ReadBoolean());
-            Assert.False(changed.ReadBoolean());
+            Assert.Equal((false, false), (changed.ReadBoolean(), changed.ReadBoolean()));
             bom.Send("SetColumnCaption", 0, "Part", "Number");
             bom.Send("InsertColumn", 0, "Mass", "1", "Mass", "1", "0", 3, 0);
             Assert.True(Bool("LayoutChanged", 0));
@@ -236,7 +219,7 @@ namespace IopManaged.Tests
             string file = Path.GetTempFileName();
             bom.Send("RemoveColumn", 0, "Qty");
             bom.Send("SaveLayoutToXml", 0, file);
-            Assert.Equal(3, Restore(0, saved));
+            bom.Send("InsertColumn", 0, "Cost", "1", "Cost", "1", "0", 0, 0);
             Assert.Equal(3, Int("RestoreLayoutFromXml", 0, file));
             File.Delete(file);
             Assert.Equal(new[] { "Part" }, Used(0));
@@ -244,8 +227,7 @@ namespace IopManaged.Tests
             Assert.True(Bool("LayoutChanged", 0));
             bom.Send("ClearColumns", 0);
             changed = bom.Send("LayoutChanged", 0);
-            Assert.True(changed.ReadBoolean());
-            Assert.True(changed.ReadBoolean());
+            Assert.Equal((true, true), (changed.ReadBoolean(), changed.ReadBoolean()));
             bom.Send("Uninitialize");
         }
 
@@ -254,7 +236,7 @@ namespace IopManaged.Tests
         {
             Filled();
             ITreeControlDotNET tree = Tree(0);
-            Assert.Equal(2, Int("SetCurrentItem", 0, (Action<BinaryWriter>)(w => w.Write(new[] { 3, 12, 99, 11 }.SelectMany(BitConverter.GetBytes).ToArray()))));
+            Assert.Equal(2, Int("SetCurrentItem", 0, 3, 12, 99, 11));
             Assert.Equal(new[] { 11, 12 }, Selected(tree));
             Assert.Equal(12, (int)tree.GetNodeTag(tree.GetFocusedRow()));
             bom.Send("ClearBOMSelection");
@@ -282,7 +264,7 @@ namespace IopManaged.Tests
         public void TheWindowOpensAtTheInitialTabAndTabsKeepTheirRefreshMarks()
         {
             Filled();
-            bom.Send("CreateView", "Parts Only", "Arial", 9f, 1);
+            View("Parts Only");
             bom.Send("SetInitialTab", 1);
             bom.Send("LaunchGlobalBOM", "BOM", 0, 0L);
             Assert.Equal(1, Int("GetSelectedTab"));
@@ -298,12 +280,7 @@ namespace IopManaged.Tests
         public void SortKeysAreTheViewsSortWithDirections()
         {
             Filled();
-            XElement layout = XElement.Load(new MemoryStream(Save(0)));
-            layout.Add(new XElement("SortKey", new XAttribute("Field", "Qty"), new XAttribute("Order", "Descending")),
-                new XElement("SortKey", new XAttribute("Field", "Part"), new XAttribute("Order", "Ascending")));
-            var stream = new MemoryStream();
-            layout.Save(stream);
-            Restore(0, stream.ToArray());
+            Restore(0, Encoding.UTF8.GetBytes("<Layout><SortKey Field='Qty' Order='Descending'/><SortKey Field='Part' Order='Ascending'/></Layout>"));
             BinaryReader keys = bom.Send("GetUISortKeys", 0);
             Assert.Equal(2, keys.ReadInt32());
             Assert.Equal(("Qty", (int)SortOrder.Descending), (keys._ReadString(), keys.ReadInt32()));
@@ -317,14 +294,12 @@ namespace IopManaged.Tests
             Filled();
             bom.Send("AddCustomContextMenuItem", "", true, "Tools", "Tools", true, false);
             bom.Send("AddCustomContextMenuItem", "Tools", false, "Renumber", "Renumber...", true, true);
-            bom.Send("SetCurrentItem", 0, (Action<BinaryWriter>)(w => w.Write(new[] { 2, 11, 12 }.SelectMany(BitConverter.GetBytes).ToArray())));
+            bom.Send("SetCurrentItem", 0, 2, 11, 12);
             var tools = (ToolStripMenuItem)((Control)Tree(0)).ContextMenuStrip.Items.Find("Tools", false).Single();
             Assert.IsType<ToolStripSeparator>(tools.DropDownItems[0]);
             tools.DropDownItems[1].PerformClick();
             var (message, input) = back.Received.Last();
-            Assert.Equal("ExecuteCustomContextMenuItem", message);
-            Assert.Equal(0, input.ReadInt32());
-            Assert.Equal(2, input.ReadInt32());
+            Assert.Equal(("ExecuteCustomContextMenuItem", 0, 2), (message, input.ReadInt32(), input.ReadInt32()));
             for (int id = 11; id <= 12; id++)
                 Assert.Equal(new[] { 2, 10, id }, new[] { input.ReadInt32(), input.ReadInt32(), input.ReadInt32() });
             Assert.Equal("Renumber", input._ReadString());
