@@ -39,12 +39,12 @@ namespace IopManaged.Tests
             bom.Send("EndView");
         }
 
-        int Item(string name, string parent, int id, string part, bool selected = false)
+        void Item(string name, string parent, int id, string part)
         {
             bom.Send("BeginItem", "", name, parent, "", true, true);
             bom.Send("AddCell", "Part", part, "", 0L);
             bom.Send("AddEnumCell", "Qty", id, "");
-            return Int("EndItem", id, 0, false, selected, false);
+            bom.Send("EndItem", id, 0, false, false, false);
         }
 
         static GlobalBOM Editor() => ((IOPxBOMEditorControl)typeof(IOPxBOMEditorCommTerm)
@@ -71,7 +71,7 @@ namespace IopManaged.Tests
         int Restore(int view, byte[] layout) => Int("RestoreViewLayout", view, (Action<BinaryWriter>)(w => { w.Write(layout.Length); w.Write(layout); }));
 
         [Fact]
-        public void InitializeSwitchesTheUICultureUninitializeRestoresItAndNothingElseWorksOutside()
+        public void InitializeSwitchesTheUICultureAndUninitializeRestoresIt()
         {
             int before = Thread.CurrentThread.CurrentUICulture.LCID;
             Assert.Throws<ArgumentNullException>(() => View("Structured"));
@@ -96,13 +96,11 @@ namespace IopManaged.Tests
             Assert.Equal(new[] { "Part", "Qty" }, Used(1));
             Assert.Equal(2, Int("InsertColumn", 1, "Desc", "1", "Description", "1", "0", 0, 0));
             Assert.Equal(new[] { "Desc", "Part", "Qty" }, Used(1));
-            Assert.Equal(1, Int("RemoveColumn", 1, "Part"));
-            Assert.Equal(0, Int("RemoveColumn", 1, "Part"));
+            Assert.Equal((1, 0), (Int("RemoveColumn", 1, "Part"), Int("RemoveColumn", 1, "Part")));
             Assert.Equal(new[] { "Desc", "Qty" }, Used(1));
             Assert.Equal(4, Int("AppendColumns", 0, 2, "M1", "1", "Member 1", "0", "0", 2, "M2", "1", "Member 2", "1", "0", 3));
             Assert.Equal(new[] { "Part", "Qty", "M2" }, Used(0));
-            Assert.Equal(1, Int("EnableView", 1, "Parts", 1));
-            Assert.Equal(0, Int("EnableView", 2, "None", 1));
+            Assert.Equal((1, 0), (Int("EnableView", 1, "Parts", 1), Int("EnableView", 2, "None", 1)));
             bom.Send("RegisterViewColumns", 0);
             Assert.Equal(2, View("Third"));
             Assert.Equal(new[] { "Part", "Qty", "M2" }, Used(2));
@@ -154,13 +152,12 @@ namespace IopManaged.Tests
         }
 
         [Fact]
-        public void TheWindowOpensModelessOverItsOwnerOrModalUntilTerminated()
+        public void TheWindowOpensModelessOverItsOwnerOrModal()
         {
             Filled();
             Assert.Equal(1, Int("FinalInitializeBOM", 0, "Member-01"));
             Assert.Equal("BOMInitializationFinished", back.Received.Last().Message);
-            Assert.Equal(1, Int("SetMergeDisplayFilter", 2));
-            Assert.Equal(0, Int("SetMergeDisplayFilter", 2));
+            Assert.Equal((1, 0), (Int("SetMergeDisplayFilter", 2), Int("SetMergeDisplayFilter", 2)));
             using (var owner = new Form())
             {
                 Assert.Equal(1, Int("LaunchGlobalBOM", "BOM", 0, owner.Handle.ToInt64()));
@@ -209,13 +206,16 @@ namespace IopManaged.Tests
             byte[] saved = Save(0);
             BinaryReader changed = bom.Send("LayoutChanged", 0);
             Assert.Equal((false, false), (changed.ReadBoolean(), changed.ReadBoolean()));
+            int width = Tree(0).GetColumnWidth(0);
             bom.Send("SetColumnCaption", 0, "Part", "Number");
+            bom.Send("SetAutoBestFit", true);
+            Assert.NotEqual(width, Tree(0).GetColumnWidth(0));
             bom.Send("InsertColumn", 0, "Mass", "1", "Mass", "1", "0", 3, 0);
             Assert.True(Bool("LayoutChanged", 0));
             Assert.Equal(3, Restore(0, saved));
             Assert.False(Bool("LayoutChanged", 0));
             Assert.Equal(new[] { "Part", "Qty" }, Used(0));
-            Assert.Equal("Part caption", Tree(0).GetColumnCaption(0));
+            Assert.Equal(("Part caption", width), (Tree(0).GetColumnCaption(0), Tree(0).GetColumnWidth(0)));
             string file = Path.GetTempFileName();
             bom.Send("RemoveColumn", 0, "Qty");
             bom.Send("SaveLayoutToXml", 0, file);
@@ -289,7 +289,7 @@ namespace IopManaged.Tests
         }
 
         [Fact]
-        public void ChoosingACustomMenuItemReachesTheHostWithTabPathsAndName()
+        public void ChoosingACustomMenuItemReachesTheHost()
         {
             Filled();
             bom.Send("AddCustomContextMenuItem", "", true, "Tools", "Tools", true, false);
@@ -307,7 +307,7 @@ namespace IopManaged.Tests
         }
 
         [Fact]
-        public void EditorRequestsReachTheHostAndItsAnswersComeBackInWireOrder()
+        public void EditorRequestsReachTheHostAndAnswersComeBack()
         {
             IGlobalBOMMessage host = IOPxGlobalBOMMessageCommTerm.CommTerm;
             back.Answer = (message, input) => message == "CanRenumber" ? Host.Bytes(true) : Host.Bytes(7, true, "A-10", 5);
