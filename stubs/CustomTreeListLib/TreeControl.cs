@@ -128,7 +128,7 @@ namespace CustomTreeListLib
             // A click on the tree column's expander opens or closes the node; a header click sorts.
             grid.CellMouseClick += (s, e) =>
             {
-                if (e.RowIndex < 0 || e.Button != MouseButtons.Left || grid.Columns[e.ColumnIndex] != ShownCols.FirstOrDefault())
+                if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.Button != MouseButtons.Left || grid.Columns[e.ColumnIndex] != ShownCols.FirstOrDefault())
                     return;
                 var n = N(grid.Rows[e.RowIndex]);
                 if (e.X >= n.Level * levelWidth && e.X < (n.Level + 1) * levelWidth)
@@ -171,7 +171,7 @@ namespace CustomTreeListLib
         // Sorts the siblings under each node by the column's texts, keeping every subtree under its node.
         void Sort(int col, bool up)
         {
-            var kids = grid.Rows.Cast<DataGridViewRow>().ToLookup(r => N(r).Parent);
+            var kids = Rows.ToLookup(r => N(r).Parent);
             var order = new List<DataGridViewRow>();
             void Walk(int parent)
             {
@@ -263,8 +263,10 @@ namespace CustomTreeListLib
             => new Font(string.IsNullOrEmpty(name) ? f.Name : name, size > 0 ? size : f.Size, style ?? f.Style, GraphicsUnit.Point, charSet ?? f.GdiCharSet);
         static FontStyle With(FontStyle s, FontStyle flag, bool on) => on ? s | flag : s & ~flag;
         void Raise(CustomEventType type, EventArgs data) => Message?.Invoke(Handle, type, data);
-        List<DataGridViewRow> ShownRows => grid.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).ToList();
-        List<DataGridViewColumn> ShownCols => grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
+        IEnumerable<DataGridViewRow> Rows => grid.Rows.Cast<DataGridViewRow>();
+        IEnumerable<DataGridViewColumn> Cols => grid.Columns.Cast<DataGridViewColumn>();
+        List<DataGridViewRow> ShownRows => Rows.Where(r => r.Visible).ToList();
+        List<DataGridViewColumn> ShownCols => Cols.Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
         static string CellText(DataGridViewCell c) => c.Tag is Cell { Display: { Length: > 0 } d } ? d : Convert.ToString(c.Value);
 
         // The nodes below a node: the rows after it that are deeper than it.
@@ -424,10 +426,7 @@ namespace CustomTreeListLib
         public int GetFocusedCol() => grid.CurrentCell?.ColumnIndex ?? -1;
         public int GetColByPoint(int x, int y) => grid.HitTest(x - grid.Left, y - grid.Top).ColumnIndex;
 
-        public int GetRowByPoint(int x, int y)
-        {
-            return Id(grid.HitTest(x - grid.Left, y - grid.Top).RowIndex);
-        }
+        public int GetRowByPoint(int x, int y) => Id(grid.HitTest(x - grid.Left, y - grid.Top).RowIndex);
 
         public int GetNextVisibleColumnIndex(int col) => ShownCols.FirstOrDefault(c => c.DisplayIndex > grid.Columns[col].DisplayIndex)?.Index ?? -1;
         public int GetPreVisibleColumnIndex(int col) => ShownCols.LastOrDefault(c => c.DisplayIndex < grid.Columns[col].DisplayIndex)?.Index ?? -1;
@@ -443,10 +442,19 @@ namespace CustomTreeListLib
         public object GetColumnCaption(int col) => grid.Columns[col].HeaderText;
         public int GetNodeIndexById(int row) => R(row).Index;
 
-        public void SetCellDisplayText(int row, int col, string text)
+        public void SetCellDisplayText(int row, int col, string text) => SetCell(row, col, c => c.Display = text);
+
+        void SetCell(int row, int col, Action<Cell> set)
         {
-            CD(C(row, col)).Display = text;
+            set(CD(C(row, col)));
             grid.InvalidateCell(C(row, col));
+        }
+
+        void SetNode(int row, Action<Node> set)
+        {
+            set(N(row));
+            ShowRows();
+            grid.Invalidate();
         }
 
         // A node fits when one of its cells' texts holds the find box's text, ignoring case; a host
@@ -471,11 +479,7 @@ namespace CustomTreeListLib
 
         public void SetTopVisibleNodeIndex(int index) => grid.FirstDisplayedScrollingRowIndex = ShownRows[index].Index;
 
-        public void SetNodeVisible(int row, bool visible)
-        {
-            N(row).Hidden = !visible;
-            ShowRows();
-        }
+        public void SetNodeVisible(int row, bool visible) => SetNode(row, n => n.Hidden = !visible);
 
         public void SetDelimiter(string delimiter) => this.delimiter = delimiter;
         public void SetKeyFieldName(string keyFieldName) => keyField = keyFieldName;
@@ -492,7 +496,7 @@ namespace CustomTreeListLib
         public void SetColumnFixedLeft(int col, bool fixedLeft)
         {
             var c = grid.Columns[col];
-            var order = grid.Columns.Cast<DataGridViewColumn>().Where(x => x.Frozen && x != c).OrderBy(x => x.DisplayIndex).ToList();
+            var order = Cols.Where(x => x.Frozen && x != c).OrderBy(x => x.DisplayIndex).ToList();
             if (fixedLeft)
                 Arrange(order.Append(c).ToList());
             c.Frozen = fixedLeft;
@@ -506,17 +510,8 @@ namespace CustomTreeListLib
         public void SetCellFontName(int row, int col, string name) => C(row, col).Style.Font = F(CellF(row, col), name);
         public void SetCellFontSize(int row, int col, float size) => C(row, col).Style.Font = F(CellF(row, col), size: size);
 
-        public void SetCellPicture(int row, int col, int id)
-        {
-            CD(C(row, col)).Pic = id;
-            grid.InvalidateCell(C(row, col));
-        }
-
-        public void SetCellRenderAsDropDownButton(int row, int col, bool renderAsDropDownButton)
-        {
-            CD(C(row, col)).DropDown = renderAsDropDownButton;
-            grid.InvalidateCell(C(row, col));
-        }
+        public void SetCellPicture(int row, int col, int id) => SetCell(row, col, c => c.Pic = id);
+        public void SetCellRenderAsDropDownButton(int row, int col, bool renderAsDropDownButton) => SetCell(row, col, c => c.DropDown = renderAsDropDownButton);
 
         public void SetCellBackColor(int row, int col, int color) => C(row, col).Style.BackColor = Argb(color);
         public void SetCellForeColor(int row, int col, int color) => C(row, col).Style.ForeColor = Argb(color);
@@ -559,11 +554,7 @@ namespace CustomTreeListLib
             nodes.Clear();
         }
 
-        public void SetHasChildren(int row)
-        {
-            N(row).HasChildren = true;
-            grid.InvalidateRow(R(row).Index);
-        }
+        public void SetHasChildren(int row) => SetNode(row, n => n.HasChildren = true);
 
         public void ClearColumns()
         {
@@ -579,12 +570,12 @@ namespace CustomTreeListLib
 
         public void AddImage(int id, int image, int type, int width, int height) => images[id] = (image, type, new Size(width, height));
         public void SetColumnCaption(int col, string caption) => grid.Columns[col].HeaderText = caption;
-        public void SetCellTag(int row, int col, int tag) => CD(C(row, col)).Tag = tag;
+        public void SetCellTag(int row, int col, int tag) => SetCell(row, col, c => c.Tag = tag);
         public int GetCellTag(int row, int col) => CD(C(row, col)).Tag;
         public object GetCellValue(int row, int col) => C(row, col).Value;
         public void SetAllowMultiSelection(bool enable) => grid.MultiSelect = enable;
         public int GetSelectedNodesCount() => grid.SelectedRows.Count;
-        public int GetSelectedNodeId(int selectionIndex) => grid.Rows.Cast<DataGridViewRow>().Where(r => r.Selected).Select(r => N(r).Id).Concat(new[] { -1 }).ElementAt(Math.Min(selectionIndex, grid.SelectedRows.Count));
+        public int GetSelectedNodeId(int selectionIndex) => Rows.Where(r => r.Selected).Select(r => N(r).Id).Skip(selectionIndex).DefaultIfEmpty(-1).First();
         public void SetColumnTag(int col, int tag) => CO(col).Tag = tag;
         public int GetColumnTag(int col) => CO(col).Tag;
         public bool IsSelected(int row) => R(row).Selected;
@@ -616,10 +607,11 @@ namespace CustomTreeListLib
         }
 
         public void SetColumnHeaderHeight(int height) => grid.ColumnHeadersHeight = height;
+
         public int GetNextSibling(int row)
         {
             var n = N(row);
-            var next = grid.Rows.Cast<DataGridViewRow>().Skip(n.Row.Index + 1).Select(N).FirstOrDefault(m => m.Level <= n.Level);
+            var next = Rows.Skip(n.Row.Index + 1).Select(N).FirstOrDefault(m => m.Level <= n.Level);
             return next?.Level == n.Level ? next.Id : -1;
         }
 
@@ -631,11 +623,7 @@ namespace CustomTreeListLib
         public void EnableColumnCustomizationMenu(bool enable) => settings["CustomizationMenu"] = enable;
         public void SetRowFontBold(int row, bool bold) => R(row).DefaultCellStyle.Font = F(RowF(row), style: With(RowF(row).Style, FontStyle.Bold, bold));
 
-        public void SetRowShadeStyle(int row, bool shade)
-        {
-            N(row).Shade = shade;
-            grid.InvalidateRow(R(row).Index);
-        }
+        public void SetRowShadeStyle(int row, bool shade) => SetNode(row, n => n.Shade = shade);
 
         public void EnableRowSelectHighLight(bool enable)
         {
@@ -671,7 +659,7 @@ namespace CustomTreeListLib
         // the end in turn: .NET shifts the others then, Mono only re-sorts, so it needs an index past the end.
         void Arrange(List<DataGridViewColumn> order)
         {
-            order.AddRange(grid.Columns.Cast<DataGridViewColumn>().Where(x => !order.Contains(x)).OrderBy(x => x.DisplayIndex).ToList());
+            order.AddRange(Cols.Where(x => !order.Contains(x)).OrderBy(x => x.DisplayIndex).ToList());
             foreach (var c in order)
                 c.DisplayIndex = Type.GetType("Mono.Runtime") != null ? order.Count : order.Count - 1;
         }
@@ -693,7 +681,7 @@ namespace CustomTreeListLib
 
         public void SetFontUnderLine(int row, int col, bool underline) => C(row, col).Style.Font = F(CellF(row, col), style: With(CellF(row, col).Style, FontStyle.Underline, underline));
         public void SetLookStyle(int style) => settings["LookStyle"] = style;
-        public void SetCellStateImage(int row, int col, int id) => CD(C(row, col)).State = id;
+        public void SetCellStateImage(int row, int col, int id) => SetCell(row, col, c => c.State = id);
         public void SetColumnCustomMenuName(string name) => settings["CustomMenuName"] = name;
         public void SetColumnCustomFormName(string name) => settings["CustomFormName"] = name;
         public void ShowContextMenuSortItems(bool show) => settings["SortItems"] = show;
