@@ -12,7 +12,7 @@ namespace IopManaged.Tests
         ulong h;
 
         // A tree with columns "Name" and "Qty" (key field "Name") and nodes a, b under a, c.
-        ulong Tree()
+        void Tree()
         {
             h = host.Send("CreateNew").ReadUInt64();
             host.Send("AddColumn", h, "P1", "Name", "Name", true, false, 0, true);
@@ -22,7 +22,6 @@ namespace IopManaged.Tests
             host.Send("AddNode", h, "a|1", -1);
             host.Send("AddNode", h, "b|2", 0);
             host.Send("AddNode", h, "c|3", -1);
-            return h;
         }
 
         int Int(string message, params object[] args) => host.Send(message, new object[] { h }.Concat(args).ToArray()).ReadInt32();
