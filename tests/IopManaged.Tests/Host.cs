@@ -22,6 +22,9 @@ namespace IopManaged.Tests
 
         public Host(string name)
         {
+            // A host pumps its window messages between calls; without this, a close left queued
+            // by an earlier test would end the next modal loop at once.
+            System.Windows.Forms.Application.DoEvents();
             ModuleInterface.Initialize();
             Endpoint = CommTermFactory.Open(name, this);
         }
