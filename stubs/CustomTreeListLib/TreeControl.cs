@@ -56,6 +56,7 @@ namespace CustomTreeListLib
         // Switches whose numbers or effects the callers do not tell, kept as they were set.
         readonly Dictionary<string, object> settings = new Dictionary<string, object>();
         HashSet<int> savedExpanded = new HashSet<int>();
+        List<(DataGridViewColumn Col, bool Up)> sortKeys = new List<(DataGridViewColumn, bool)>();
         int nextId, levelWidth = 16, focused = -1, menuRow = -1, menuCol = -1;
         string delimiter = ";", keyField = "";
 
@@ -123,7 +124,8 @@ namespace CustomTreeListLib
                 menuRow = Id(hit.RowIndex);
                 menuCol = hit.ColumnIndex;
                 Raise(CustomEventType.CellRightMouseDown, new CellRightClickData { mouseX = e.X + grid.Left, mouseY = e.Y + grid.Top, customButtons = e.Button, nodeId = menuRow, columnIndex = menuCol });
-                (hit.Type == DataGridViewHitTestType.ColumnHeader ? columnMenu : cellMenu).Show(grid, e.Location);
+                // The grid shows its own menu when the button comes up, and no other menu opens then.
+                grid.ContextMenuStrip = hit.Type == DataGridViewHitTestType.ColumnHeader ? columnMenu : ContextMenuStrip ?? cellMenu;
             };
             // A click on the tree column's expander opens or closes the node; a header click sorts.
             grid.CellMouseClick += (s, e) =>
@@ -168,14 +170,23 @@ namespace CustomTreeListLib
             e.Handled = true;
         }
 
-        // Sorts the siblings under each node by the column's texts, keeping every subtree under its node.
-        void Sort(int col, bool up)
+        void Sort(int col, bool up) => Sort(new[] { (col, up) });
+
+        // The sort that the rows show, first key first: each column with whether it goes up.
+        internal IEnumerable<(int Col, bool Up)> SortKeys => sortKeys.Where(k => grid.Columns.Contains(k.Col)).Select(k => (k.Col.Index, k.Up));
+
+        // Sorts the siblings under each node by the keys' column texts, keeping every subtree under its node.
+        internal void Sort(IEnumerable<(int Col, bool Up)> keys)
         {
+            sortKeys = keys.Select(k => (grid.Columns[k.Col], k.Up)).ToList();
             var kids = Rows.ToLookup(r => N(r).Parent);
             var order = new List<DataGridViewRow>();
             void Walk(int parent)
             {
-                foreach (var r in up ? kids[parent].OrderBy(r => CellText(r.Cells[col])) : kids[parent].OrderByDescending(r => CellText(r.Cells[col])))
+                var rows = kids[parent].OrderBy(r => 0);
+                foreach (var (c, up) in sortKeys)
+                    rows = up ? rows.ThenBy(r => CellText(r.Cells[c.Index])) : rows.ThenByDescending(r => CellText(r.Cells[c.Index]));
+                foreach (var r in rows)
                 {
                     order.Add(r);
                     Walk(N(r).Id);
@@ -183,12 +194,15 @@ namespace CustomTreeListLib
             }
             Walk(-1);
             int focus = GetFocusedRow();
+            var selected = grid.SelectedRows.Cast<DataGridViewRow>().ToList();
             grid.Rows.Clear();
             grid.Rows.AddRange(order.ToArray());
             foreach (DataGridViewColumn c in grid.Columns)
-                c.HeaderCell.SortGlyphDirection = c.Index != col ? SortOrder.None : up ? SortOrder.Ascending : SortOrder.Descending;
-            if (focus >= 0)
+                c.HeaderCell.SortGlyphDirection = sortKeys.Where(k => k.Col == c).Select(k => k.Up ? SortOrder.Ascending : SortOrder.Descending).FirstOrDefault();
+            if (focus >= 0 && ShownCols.Count > 0)
                 SetFocusedRow(focus);
+            grid.ClearSelection();
+            selected.ForEach(r => r.Selected = true);
         }
 
         void FormatCell(object sender, DataGridViewCellFormattingEventArgs e)
@@ -231,7 +245,7 @@ namespace CustomTreeListLib
                     if (!n.Expanded)
                         e.Graphics.DrawLine(Pens.Black, x, y - 2, x, y + 2);
                 }
-                int left = (n.Level + 1) * levelWidth + (images.TryGetValue(cd?.Pic ?? 0, out var image) ? image.Size.Width : 0);
+                int left = Indent(n, cd);
                 b = new Rectangle(b.X + left, b.Y, b.Width - left, b.Height);
             }
             if (drop)
@@ -275,6 +289,10 @@ namespace CustomTreeListLib
             for (int i = n.Row.Index + 1; i < grid.Rows.Count && N(grid.Rows[i]).Level > n.Level; i++)
                 yield return N(grid.Rows[i]);
         }
+
+        // Where the text starts in a cell of the tree column: after the level's indent, the expander and the picture.
+        internal int Indent(int row, int col) => grid.Columns[col] == ShownCols.FirstOrDefault() ? Indent(N(row), C(row, col).Tag as Cell) : 0;
+        int Indent(Node n, Cell cd) => (n.Level + 1) * levelWidth + (images.TryGetValue(cd?.Pic ?? 0, out var image) ? image.Size.Width : 0);
 
         bool HasKids(Node n) => n.HasChildren || Offspring(n).Any();
         bool Shown(Node n) => !n.Hidden && (n.Parent < 0 || N(n.Parent).Expanded && Shown(N(n.Parent)));

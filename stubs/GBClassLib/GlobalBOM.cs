@@ -30,7 +30,6 @@ namespace GBClassLib
             public readonly List<int> Rows = new List<int>();
             public readonly Dictionary<string, int> Named = new Dictionary<string, int>();
             public readonly Dictionary<int, int> Items = new Dictionary<int, int>();
-            public List<(string Field, SortOrder Order)> SortKeys = new List<(string, SortOrder)>();
             public List<int> SavedSelection = new List<int>();
             public bool LayoutChanged, MarkedForRefresh;
         }
@@ -140,6 +139,17 @@ namespace GBClassLib
 
         public void terminateGlobalBOM(string arg) => Close();
 
+        // Closing a modeless window hides it, so that the editor stays until it is disposed.
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            base.OnFormClosing(e);
+            if (!Modal && !e.Cancel)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+        }
+
         // Begin returns the number of registered columns, End how many were registered since.
         public int beginAddingColumns(string arg)
         {
@@ -192,7 +202,6 @@ namespace GBClassLib
             view.Tree.RemoveColumn(column.Index);
             view.Columns.Remove(column);
             view.Columns.Where(c => c.Index > column.Index).ToList().ForEach(c => c.Index--);
-            view.SortKeys.RemoveAll(k => k.Field == internalFieldName);
             view.LayoutChanged = true;
             return 1;
         }
@@ -215,7 +224,6 @@ namespace GBClassLib
             view.Tree.ClearColumns();
             view.Columns.Clear();
             ForgetRows(view);
-            view.SortKeys.Clear();
             view.LayoutChanged = true;
             return count;
         }
@@ -305,6 +313,7 @@ namespace GBClassLib
         public int endView(string arg)
         {
             View view = _current;
+            Tree(view).Sort(Tree(view).SortKeys.ToList());
             foreach (int id in view.SavedSelection.Where(view.Items.ContainsKey))
                 view.Tree.SelectNode(view.Items[id], true);
             view.SavedSelection.Clear();
@@ -410,7 +419,7 @@ namespace GBClassLib
                 new XAttribute("Width", view.Tree.GetColumnWidth(c.Index)),
                 new XAttribute("VisibleIndex", view.Tree.GetColumnVisibleIndex(c.Index)),
                 new XAttribute("Visible", view.Tree.GetColumnVisible(c.Index)))),
-            view.SortKeys.Select(k => new XElement("SortKey", new XAttribute("Field", k.Field), new XAttribute("Order", k.Order))));
+            SortKeys(view).Select(k => new XElement("SortKey", new XAttribute("Field", k.Field), new XAttribute("Order", k.Order))));
 
         // The view shows the layout's columns as it describes them and hides the others; the
         // result is the number of the layout's columns that the view has.
@@ -429,8 +438,8 @@ namespace GBClassLib
                 if ((bool)e.Attribute("Visible"))
                     tree.SetColumnVisibleIndex(c.Index, (int)e.Attribute("VisibleIndex"));
             }
-            view.SortKeys = layout.Elements("SortKey")
-                .Select(e => ((string)e.Attribute("Field"), (SortOrder)Enum.Parse(typeof(SortOrder), (string)e.Attribute("Order")))).ToList();
+            Tree(view).Sort(layout.Elements("SortKey").Select(e => (Column: Find(view, (string)e.Attribute("Field")), Order: (string)e.Attribute("Order")))
+                .Where(k => k.Column != null).Select(k => (k.Column.Index, k.Order == nameof(SortOrder.Ascending))).ToList());
             view.LayoutChanged = false;
             return listed.Count;
         }
@@ -508,12 +517,18 @@ namespace GBClassLib
         // Every view has its tab, so the shown tab's view index.
         public int getSchemeIdIndex() => _views.FindIndex(v => v.Page == _tabs.SelectedTab);
 
+        static TreeControl Tree(View view) => (TreeControl)view.Tree;
+
+        // The sort that the view's rows show, by field name.
+        static List<(string Field, SortOrder Order)> SortKeys(View view) => Tree(view).SortKeys
+            .Select(k => (view.Columns.First(c => c.Index == k.Col).Field, k.Up ? SortOrder.Ascending : SortOrder.Descending)).ToList();
+
         // The keys of the view's sort, each with its direction as a SortOrder number.
         public void getUsedSortKeys(int viewIndex, out string[] fieldNames, out int[] sortKeys)
         {
-            View view = _views[viewIndex];
-            fieldNames = view.SortKeys.Select(k => k.Field).ToArray();
-            sortKeys = view.SortKeys.Select(k => (int)k.Order).ToArray();
+            var keys = SortKeys(_views[viewIndex]);
+            fieldNames = keys.Select(k => k.Field).ToArray();
+            sortKeys = keys.Select(k => (int)k.Order).ToArray();
         }
 
         void BestFit(View view)
@@ -521,7 +536,7 @@ namespace GBClassLib
             Font font = ((Control)view.Tree).Font;
             int Measure(object text) => TextRenderer.MeasureText(Convert.ToString(text), font).Width;
             foreach (Column c in view.Columns)
-                view.Tree.SetColumnWidth(c.Index, view.Rows.Select(n => Measure(view.Tree.GetCellValue(n, c.Index)))
+                view.Tree.SetColumnWidth(c.Index, view.Rows.Select(n => Measure(view.Tree.GetCellValue(n, c.Index)) + Tree(view).Indent(n, c.Index))
                     .Append(Measure(view.Tree.GetColumnCaption(c.Index))).Max() + 8);
         }
 

@@ -164,6 +164,8 @@ namespace IopManaged.Tests
                 Assert.Same(owner, Editor().Owner);
                 bom.Send("TerminateGlobalBOM");
                 Assert.False(Editor().Visible);
+                Assert.Equal(1, Int("LaunchGlobalBOM", "BOM", 0, owner.Handle.ToInt64()));
+                bom.Send("TerminateGlobalBOM");
             }
             Init();
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -181,13 +183,13 @@ namespace IopManaged.Tests
             Filled();
             View("Parts Only");
             bom.Send("BeginView", 0);
-            Item("Long", "", 20, new string('W', 60));
+            Item("Long", "Bolt", 20, new string('W', 60));
             bom.Send("EndView");
             Assert.False(Bool("GetAutoBestFit"));
             bom.Send("SetAutoBestFit", true);
             Assert.True(Bool("GetAutoBestFit"));
             ITreeControlDotNET tree = Tree(0);
-            Assert.True(tree.GetColumnWidth(0) > 2 * tree.GetColumnWidth(1));
+            Assert.True(tree.GetColumnWidth(0) > TextRenderer.MeasureText(new string('W', 60), ((Control)tree).Font).Width + 3 * 16);
             bom.Send("SetRowHeight", 31);
             bom.Send("SetIndicatorWidth", 42);
             bom.Send("SetTreeLevelWidth", 25);
@@ -280,11 +282,18 @@ namespace IopManaged.Tests
         public void SortKeysAreTheViewsSortWithDirections()
         {
             Filled();
-            Restore(0, Encoding.UTF8.GetBytes("<Layout><SortKey Field='Qty' Order='Descending'/><SortKey Field='Part' Order='Ascending'/></Layout>"));
+            Restore(0, Encoding.UTF8.GetBytes("<Layout><SortKey Field='Qty' Order='Descending'/><SortKey Field='NoSuchColumn' Order='Ascending'/><SortKey Field='Part' Order='Ascending'/></Layout>"));
+            Assert.True(Tree(0).GetNodeIndexById(2) < Tree(0).GetNodeIndexById(1));
             BinaryReader keys = bom.Send("GetUISortKeys", 0);
             Assert.Equal(2, keys.ReadInt32());
             Assert.Equal(("Qty", (int)SortOrder.Descending), (keys._ReadString(), keys.ReadInt32()));
             Assert.Equal(("Part", (int)SortOrder.Ascending), (keys._ReadString(), keys.ReadInt32()));
+            // A click on the Qty header sorts by it alone, going up.
+            var grid = ((Control)Tree(0)).Controls.OfType<DataGridView>().Single();
+            typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(1, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
+            keys = bom.Send("GetUISortKeys", 0);
+            Assert.Equal((1, "Qty", (int)SortOrder.Ascending), (keys.ReadInt32(), keys._ReadString(), keys.ReadInt32()));
             bom.Send("Uninitialize");
         }
 
@@ -294,8 +303,18 @@ namespace IopManaged.Tests
             Filled();
             bom.Send("AddCustomContextMenuItem", "", true, "Tools", "Tools", true, false);
             bom.Send("AddCustomContextMenuItem", "Tools", false, "Renumber", "Renumber...", true, true);
+            // A right click on a row, as the window's messages bring it, opens the editor's menu alone.
+            var tree = (Control)Tree(0);
+            var grid = tree.Controls.OfType<DataGridView>().Single();
+            bom.Send("LaunchGlobalBOM", "BOM", 0, 0L);
+            var cell = grid.GetCellDisplayRectangle(0, 1, false);
+            foreach (int button in new[] { 0x204, 0x205 })
+                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(grid, new object[] { Message.Create(grid.Handle, button, (IntPtr)2, (IntPtr)(cell.X + 2 | cell.Y + 2 << 16)) });
+            var menus = typeof(TreeControl).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(tree)).OfType<ContextMenuStrip>();
+            Assert.Equal(new[] { tree.ContextMenuStrip }, menus.Append(tree.ContextMenuStrip).Where(m => m.Visible));
             bom.Send("SetCurrentItem", 0, 2, 11, 12);
-            var tools = (ToolStripMenuItem)((Control)Tree(0)).ContextMenuStrip.Items.Find("Tools", false).Single();
+            var tools = (ToolStripMenuItem)tree.ContextMenuStrip.Items.Find("Tools", false).Single();
             Assert.IsType<ToolStripSeparator>(tools.DropDownItems[0]);
             tools.DropDownItems[1].PerformClick();
             var (message, input) = back.Received.Last();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Autodesk.Inventor.IPC;
+using Autodesk.InventorBuilder;
 using Autodesk.IopManaged;
 using Xunit;
 
@@ -37,8 +38,8 @@ namespace IopManaged.Tests
         public void TheAssemblyCarriesTheVersionAndCopyright()
         {
             Assembly assembly = typeof(ModuleInterface).Assembly;
-            Assert.Equal(new Version(29, 0, 16200, 0), assembly.GetName().Version);
-            Assert.Equal("Copyright © 2024 Autodesk, Inc.", assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright);
+            Assert.Equal(new Version(VersionInfo.AssemblyVersion), assembly.GetName().Version);
+            Assert.Equal(VersionInfo.CopyRightFrom2024, assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright);
         }
     }
 }
