@@ -40,10 +40,37 @@ namespace CustomTreeListLib
         sealed class Grid : DataGridView
         {
             public int Locks;
+            public KeyEventHandler TreeKeys;
+            public ScrollEventHandler Wheeled;
+            public ScrollBar V => VerticalScrollBar;
+            public ScrollBar H => HorizontalScrollBar;
+            Keys taken;
             protected override void OnPaint(PaintEventArgs e)
             {
                 if (Locks == 0)
                     base.OnPaint(e);
+            }
+
+            // Mono's grid opens the cell editor on a typing key, pressed or released, before KeyDown: the
+            // tree's keys go first here, and their release is dropped.
+            protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+            {
+                var e = new KeyEventArgs(keyData);
+                if (!IsCurrentCellInEditMode)
+                    TreeKeys(this, e);
+                taken = e.Handled ? e.KeyCode : Keys.None;
+                return e.Handled || base.ProcessCmdKey(ref msg, keyData);
+            }
+
+            protected override bool ProcessKeyEventArgs(ref Message m) => m.Msg == 0x101 && (Keys)(int)m.WParam == taken || base.ProcessKeyEventArgs(ref m);
+
+            // The wheel moves the vertical bar without the bar's Scroll event.
+            protected override void OnMouseWheel(MouseEventArgs e)
+            {
+                int v = V.Value;
+                base.OnMouseWheel(e);
+                if (V.Value != v)
+                    Wheeled(V, new ScrollEventArgs(ScrollEventType.EndScroll, V.Value));
             }
         }
 
@@ -88,7 +115,7 @@ namespace CustomTreeListLib
             find.TextChanged += (s, e) => FilterNodes();
             grid.CellFormatting += FormatCell;
             grid.CellPainting += PaintCell;
-            grid.KeyDown += OnKeyDown;
+            grid.TreeKeys = OnKeyDown;
             grid.CurrentCellChanged += (s, e) =>
             {
                 var data = new FocusedRowChangedData { oldRowId = focused, newRowId = GetFocusedRow() };
@@ -101,12 +128,16 @@ namespace CustomTreeListLib
             grid.CellClick += (s, e) => Raise(CustomEventType.Click, new CellPosition { row = Id(e.RowIndex), column = e.ColumnIndex });
             grid.MouseClick += (s, e) => Raise(CustomEventType.MouseClick, new MousePositionData { mouseX = e.X + grid.Left, mouseY = e.Y + grid.Top });
             grid.MouseMove += (s, e) => Raise(CustomEventType.MouseMove, new MousePositionData { mouseX = e.X + grid.Left, mouseY = e.Y + grid.Top });
-            // Mono also reports layout passes as scrolls, with an old value of -1.
-            grid.Scroll += (s, e) =>
+            // Mono's grid Scroll tells no direction and comes on layout passes too; a bar's Scroll comes
+            // only from the user, and ends each scroll with one EndScroll.
+            ScrollEventHandler bar = (s, e) =>
             {
-                if (e.OldValue >= 0)
-                    Raise(e.ScrollOrientation == ScrollOrientation.VerticalScroll ? CustomEventType.ScrollbarDrag : CustomEventType.HScrollbarDrag, EventArgs.Empty);
+                if (e.Type == ScrollEventType.EndScroll)
+                    Raise(s is HScrollBar ? CustomEventType.HScrollbarDrag : CustomEventType.ScrollbarDrag, EventArgs.Empty);
             };
+            grid.V.Scroll += bar;
+            grid.H.Scroll += bar;
+            grid.Wheeled = bar;
             grid.MouseDoubleClick += (s, e) =>
             {
                 var hit = grid.HitTest(e.X, e.Y);
@@ -457,19 +488,22 @@ namespace CustomTreeListLib
             grid.Invalidate();
         }
 
-        // A node fits when one of its cells' texts holds the find box's text, ignoring case; a host
-        // that handles the event has set the node's visibility itself.
+        // A node fits when one of its shown cells' texts holds the find box's text, ignoring case, and
+        // stays shown when a node below it fits, so that a match keeps its path; a host that handles
+        // the event has set the node's visibility itself.
         public void FilterNodes()
         {
             foreach (var n in nodes.Values.OrderBy(n => n.Row.Index).ToList())
             {
-                var data = new FilterNodeData { nodeId = n.Id, fitsFilter = n.Row.Cells.Cast<DataGridViewCell>().Any(c => CellText(c).IndexOf(find.Text, StringComparison.CurrentCultureIgnoreCase) >= 0) };
+                var data = new FilterNodeData { nodeId = n.Id, fitsFilter = Fits(n) };
                 Raise(CustomEventType.FilterNode, data);
                 if (!data.Handled)
-                    n.Hidden = !data.fitsFilter;
+                    n.Hidden = !data.fitsFilter && !Offspring(n).Any(Fits);
             }
             ShowRows();
         }
+
+        bool Fits(Node n) => n.Row.Cells.Cast<DataGridViewCell>().Any(c => c.OwningColumn.Visible && CellText(c).IndexOf(find.Text, StringComparison.CurrentCultureIgnoreCase) >= 0);
 
         public int GetTopVisibleNodeIndex()
         {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Autodesk.Inventor.IPC;
 using Xunit;
 
@@ -186,6 +188,12 @@ namespace IopManaged.Tests
             host.Answer = (message, input) => Host.Bytes(false);
             host.Send("FilterNodes", h);
             Assert.Equal(new[] { 0, 1, 2 }, Visible());
+            host.Send("SetColumnVisible", h, 1, false);
+            var find = Control.FromHandle((IntPtr)h).Controls.OfType<TextBox>().Single();
+            find.Text = "b";
+            Assert.Equal(new[] { 0, 1 }, Visible());
+            find.Text = "3";
+            Assert.Empty(Visible());
             host.Send("Destroy", h);
         }
 
@@ -247,6 +255,12 @@ namespace IopManaged.Tests
             Assert.Equal(new[] { ("BeforeExpand", (long)h, 0), ("AfterExpand", (long)h, 0) }, expand);
             var filter = host.Received.Where(r => r.Message == "FilterNode").Select(r => (r.Input.ReadInt64(), r.Input.ReadInt32(), r.Input.ReadBoolean()));
             Assert.Equal(new[] { ((long)h, 0, true), ((long)h, 1, true), ((long)h, 2, true) }, filter);
+            var grid = Control.FromHandle((IntPtr)h).Controls.OfType<DataGridView>().Single();
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            foreach (string bar in new[] { "VerticalScrollBar", "HorizontalScrollBar" })
+                typeof(ScrollBar).GetMethod("OnScroll", flags).Invoke(typeof(DataGridView).GetProperty(bar, flags).GetValue(grid), new object[] { new ScrollEventArgs(ScrollEventType.EndScroll, 0) });
+            typeof(Control).GetMethod("ProcessCmdKey", flags).Invoke(grid, new object[] { new Message(), Keys.Control | Keys.V });
+            Assert.Equal(new[] { "VScrollbarDrag", "HScrollbarDrag", "PasteData" }, host.Received.Select(r => r.Message).Where(m => m.EndsWith("Drag") || m == "PasteData"));
             host.Send("Destroy", h);
         }
     }
