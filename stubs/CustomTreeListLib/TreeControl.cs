@@ -210,6 +210,11 @@ namespace CustomTreeListLib
         internal void Sort(IEnumerable<(int Col, bool Up)> keys)
         {
             sortKeys = keys.Select(k => (grid.Columns[k.Col], k.Up)).ToList();
+            foreach (DataGridViewColumn c in grid.Columns)
+                c.HeaderCell.SortGlyphDirection = sortKeys.Where(k => k.Col == c).Select(k => k.Up ? SortOrder.Ascending : SortOrder.Descending).FirstOrDefault();
+            // No keys leave the rows in the order they have.
+            if (sortKeys.Count == 0)
+                return;
             var kids = Rows.ToLookup(r => N(r).Parent);
             var order = new List<DataGridViewRow>();
             void Walk(int parent)
@@ -228,8 +233,6 @@ namespace CustomTreeListLib
             var selected = grid.SelectedRows.Cast<DataGridViewRow>().ToList();
             grid.Rows.Clear();
             grid.Rows.AddRange(order.ToArray());
-            foreach (DataGridViewColumn c in grid.Columns)
-                c.HeaderCell.SortGlyphDirection = sortKeys.Where(k => k.Col == c).Select(k => k.Up ? SortOrder.Ascending : SortOrder.Descending).FirstOrDefault();
             if (focus >= 0 && ShownCols.Count > 0)
                 SetFocusedRow(focus);
             grid.ClearSelection();
