@@ -51,18 +51,30 @@ namespace CustomTreeListLib
                     base.OnPaint(e);
             }
 
-            // Mono's grid opens the cell editor on a typing key, pressed or released, before KeyDown: the
-            // tree's keys go first here, and their release is dropped.
-            protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+            // Mono's grid opens the cell editor on a typing key, pressed or released, in its key-message
+            // processing, which every message loop reaches: the tree's keys go first here, and the char
+            // and release that follow a key the tree took are dropped.
+            protected override bool ProcessKeyEventArgs(ref Message m)
             {
-                var e = new KeyEventArgs(keyData);
-                if (!IsCurrentCellInEditMode)
-                    TreeKeys(this, e);
-                taken = e.Handled ? e.KeyCode : Keys.None;
-                return e.Handled || base.ProcessCmdKey(ref msg, keyData);
+                var key = (Keys)(int)m.WParam;
+                if (m.Msg == 0x100)
+                {
+                    var e = new KeyEventArgs(key | ModifierKeys);
+                    if (!IsCurrentCellInEditMode)
+                        TreeKeys(this, e);
+                    taken = e.Handled ? e.KeyCode : Keys.None;
+                }
+                return taken != Keys.None && (m.Msg == 0x100 || m.Msg == 0x102 || m.Msg == 0x101 && key == taken) || base.ProcessKeyEventArgs(ref m);
             }
 
-            protected override bool ProcessKeyEventArgs(ref Message m) => m.Msg == 0x101 && (Keys)(int)m.WParam == taken || base.ProcessKeyEventArgs(ref m);
+            // Mono's grid follows its vertical bar when the bar is moved by hand or the grid is resized,
+            // not when the bar's value is set.
+            public void ScrollTo(int offset)
+            {
+                if (V.Visible)
+                    V.Value = Math.Max(0, Math.Min(offset, V.Maximum - V.LargeChange + 1));
+                OnResize(EventArgs.Empty);
+            }
 
             // The wheel moves the vertical bar without the bar's Scroll event.
             protected override void OnMouseWheel(MouseEventArgs e)
@@ -526,13 +538,14 @@ namespace CustomTreeListLib
 
         bool Fits(Node n) => n.Row.Cells.Cast<DataGridViewCell>().Any(c => c.OwningColumn.Visible && CellText(c).IndexOf(find.Text, StringComparison.CurrentCultureIgnoreCase) >= 0);
 
+        // The top row is the one under the first pixel below the column headers.
         public int GetTopVisibleNodeIndex()
         {
-            int i = grid.FirstDisplayedScrollingRowIndex;
+            int i = grid.HitTest(1, (grid.ColumnHeadersVisible ? grid.ColumnHeadersHeight : 0) + 1).RowIndex;
             return i < 0 ? -1 : ShownRows.IndexOf(grid.Rows[i]);
         }
 
-        public void SetTopVisibleNodeIndex(int index) => grid.FirstDisplayedScrollingRowIndex = ShownRows[index].Index;
+        public void SetTopVisibleNodeIndex(int index) => grid.ScrollTo(ShownRows.Take(index).Sum(r => r.Height));
 
         public void SetNodeVisible(int row, bool visible) => SetNode(row, n => n.Hidden = !visible);
 

@@ -171,6 +171,11 @@ namespace IopManaged.Tests
             Assert.True(cell[2] > cell[0] && cell[3] > cell[1] && header[1] == 0 && header[0] == cell[0]);
             Assert.Equal(new[] { 2, 1 }, new[] { Int("GetRowByPoint", cell[0] + 2, cell[1] + 2), Int("GetColByPoint", cell[0] + 2, cell[1] + 2) });
             Assert.Equal(-1, Int("GetRowByPoint", cell[0] + 2, 2));
+            host.Send("SetRowHeight", h, 60);
+            host.Send("SetFocusedRow", h, 2);
+            Assert.Equal(2, Int("GetTopVisibleNodeIndex"));
+            host.Send("SetTopVisibleNodeIndex", h, 0);
+            Assert.Equal(0, Int("GetRowByPoint", 2, 30));
             host.Send("Destroy", h);
         }
 
@@ -259,8 +264,8 @@ namespace IopManaged.Tests
             var flags = BindingFlags.NonPublic | BindingFlags.Instance;
             foreach (string bar in new[] { "VerticalScrollBar", "HorizontalScrollBar" })
                 typeof(ScrollBar).GetMethod("OnScroll", flags).Invoke(typeof(DataGridView).GetProperty(bar, flags).GetValue(grid), new object[] { new ScrollEventArgs(ScrollEventType.EndScroll, 0) });
-            typeof(Control).GetMethod("ProcessCmdKey", flags).Invoke(grid, new object[] { new Message(), Keys.Control | Keys.V });
-            Assert.Equal(new[] { "VScrollbarDrag", "HScrollbarDrag", "PasteData" }, host.Received.Select(r => r.Message).Where(m => m.EndsWith("Drag") || m == "PasteData"));
+            typeof(Control).GetMethod("WndProc", flags).Invoke(grid, new object[] { Message.Create(grid.Handle, 0x100, (IntPtr)Keys.Subtract, IntPtr.Zero) });
+            Assert.Equal(new[] { "VScrollbarDrag", "HScrollbarDrag", "AfterCollapse" }, host.Received.Select(r => r.Message).Where(m => m.EndsWith("Drag") || m == "AfterCollapse"));
             host.Send("Destroy", h);
         }
     }
