@@ -79,8 +79,9 @@ namespace Autodesk.IopManaged
             // The sender writes a single unsigned byte, and ReadChar decodes it as a character
             // whose value is then widened to uint.
             uint precision = inputs.ReadChar(); // char is of type "unsigned char" in C++
-            // A new info and dialog replace any existing ones without disposing the old dialog
+            // A new info and dialog replace any existing ones, and the old dialog is disposed
             // first.
+            _dlg?.Dispose();
             _info = new ParameterInfo(this);
             _dlg = new ValueListEditDialog(_info, values, equation, precision);
         }

@@ -383,7 +383,7 @@ namespace Autodesk.IopManaged
         void GetCellTag(UInt64 handle, int row, int col, BinaryWriter replies) { _safe_call_tree(handle, (_tree) => { replies.Write(_tree.GetCellTag(row, col)); }); }
 
         [MessageHandlerEx]
-        void GetCellValue(UInt64 handle, int row, int col, BinaryWriter replies) { _safe_call_tree(handle, (_tree) => { replies._WriteString((string)_tree.GetCellValue(row, col)); }); }
+        void GetCellValue(UInt64 handle, int row, int col, BinaryWriter replies) { _safe_call_tree(handle, (_tree) => { replies._WriteString(Convert.ToString(_tree.GetCellValue(row, col))); }); }
 
         [MessageHandlerEx]
         void SetAllowMultiSelection(UInt64 handle, bool bEnable) { _safe_call_tree(handle, (_tree) => { _tree.SetAllowMultiSelection(bEnable); }); }

@@ -120,6 +120,8 @@ namespace IopManaged.Tests
             host.Send("SetCellTag", h, 2, 1, 5);
             host.Send("SetCellDisplayText", h, 2, 1, "thirty");
             Assert.Equal("30", Str("GetCellValue", 2, 1));
+            host.Send("SetCellValueB", h, 2, 0, true);
+            Assert.Equal("True", Str("GetCellValue", 2, 0));
             Assert.Equal(5, Int("GetCellTag", 2, 1));
             Assert.Equal(0, Int("GetCellTag", 2, 0));
             Assert.Equal(0, host.Send("GetCellValue", h, 9, 0).BaseStream.Length);

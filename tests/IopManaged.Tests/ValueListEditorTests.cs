@@ -145,6 +145,20 @@ namespace IopManaged.Tests
             Assert.Throws<ArgumentNullException>(() => host.Send("GetListValues"));
         }
 
+        [Fact]
+        public void InitializeAgainDisposesTheOldDialog()
+        {
+            Host host = Initialized("1 mm");
+            Form old = null;
+            DoModal(host, form =>
+            {
+                old = form;
+                Click(form, false);
+            });
+            host.Send("Initialize", (Action<BinaryWriter>)(w => w._Write(new[] { "2 mm" })), "d0", (byte)3);
+            Assert.True(old.IsDisposed);
+        }
+
         [Theory]
         [InlineData("DoModal")]
         [InlineData("GetListValues")]
