@@ -65,13 +65,15 @@ namespace Autodesk.IopManaged
         [MessageHandlerEx]
         void Destroy(UInt64 handle)
         {
-            // Unsubscribes before removing, so a destroyed tree sends no further messages; an
-            // unknown handle throws at the lookup and is ignored, leaving the map unchanged.
+            // Unsubscribes before releasing and removing, so a destroyed tree sends no further
+            // messages; an unknown handle throws at the lookup and is ignored, leaving the map
+            // unchanged.
             try
             {
                 // This must come before the removal, because once the entry is gone the tree can
                 // no longer be reached to detach the handler.
                 _trees[handle].Message -= OnMessage;
+                (_trees[handle] as IDisposable)?.Dispose();
                 _trees.Remove(handle);
             }
             catch (Exception){ }

@@ -44,6 +44,7 @@ namespace IopManaged.Tests
             ulong a = host.Send("CreateNew").ReadUInt64(), b = host.Send("CreateNew").ReadUInt64();
             Assert.NotEqual(a, b);
             host.Send("Destroy", a);
+            Assert.Null(Control.FromHandle((IntPtr)(long)a));
             Assert.Equal(0, host.Send("GetNodeCount", a).BaseStream.Length);
             Assert.Equal(0, host.Send("AddNode", 12345UL, "x", -1).BaseStream.Length);
             Assert.Equal(0, host.Send("AddNodeEx", 12345UL, "Arial", 9, 0, 0L, 0).BaseStream.Length);
