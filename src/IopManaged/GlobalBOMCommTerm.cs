@@ -37,12 +37,12 @@ namespace Autodesk.IopManaged
         }
 
         [MessageHandlerEx()]
-        void Initialize(int langID, double uiScaleFactoryX, double uiScaleFactoryY)
+        void Initialize(int langID, double uiScaleFactorX, double uiScaleFactorY)
         {
             // A repeated Initialize disposes the old control first, which restores the UI culture
             // it saved before the new control captures the culture again.
             _curCtrl?.Dispose();
-            _curCtrl = new IOPxBOMEditorControl(langID, uiScaleFactoryX, uiScaleFactoryY);
+            _curCtrl = new IOPxBOMEditorControl(langID, uiScaleFactorX, uiScaleFactorY);
         }
 
         [MessageHandlerEx()]
@@ -124,11 +124,11 @@ namespace Autodesk.IopManaged
         }
 
         [MessageHandlerEx()]
-        void SaveViewLayout(int viewindex, BinaryWriter replies)
+        void SaveViewLayout(int viewIndex, BinaryWriter replies)
         {
             ArgumentNullException.ThrowIfNull(_curCtrl, nameof(_curCtrl));
             MemoryStream viewLayout = new MemoryStream();
-            _curCtrl.Editor.saveViewLayout(viewindex, viewLayout);
+            _curCtrl.Editor.saveViewLayout(viewIndex, viewLayout);
             // The reply is a 32-bit length followed by exactly that many bytes; for example a
             // 300-byte layout is sent as the int 300 and then 300 single bytes.
             int length = (int)viewLayout.Length;

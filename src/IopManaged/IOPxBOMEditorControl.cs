@@ -15,7 +15,7 @@ namespace Autodesk.IopManaged
     {
         public GlobalBOM Editor { get; private set; } = null;
 
-        public IOPxBOMEditorControl(int langID, double uiScaleFactoryX = 1.0, double uiScaleFactoryY = 1.0)
+        public IOPxBOMEditorControl(int langID, double uiScaleFactorX = 1.0, double uiScaleFactorY = 1.0)
         {
             // The culture is saved before any change so that Dispose can put it back.
             _cultInfo = Thread.CurrentThread.CurrentUICulture; // store current UI culture
@@ -33,7 +33,7 @@ namespace Autodesk.IopManaged
 
             // The culture is switched before the editor is created, so resources loaded during
             // construction use the requested language.
-            Editor = new GlobalBOM(IOPxGlobalBOMMessageCommTerm.CommTerm, uiScaleFactoryX, uiScaleFactoryY);
+            Editor = new GlobalBOM(IOPxGlobalBOMMessageCommTerm.CommTerm, uiScaleFactorX, uiScaleFactorY);
         }
 
         public void Dispose()

@@ -106,24 +106,24 @@ namespace Autodesk.IopManaged
             // after that.
             result = _dlg.ShowDialog();
 
-            int boolValueToSend = IDCANCEL;
+            int resultCode = IDCANCEL;
             switch (result)
             {
                 case DialogResult.OK:
                     // An OK with no edits reports ignore rather than OK, letting the caller tell
                     // an unchanged list from a changed one.
-                    boolValueToSend = (_dlg.Changed) ? IDOK : IDIGNORE;
+                    resultCode = (_dlg.Changed) ? IDOK : IDIGNORE;
                     break;
 
                 case DialogResult.Cancel:
                 // Any result other than OK, including the dialog being closed in some other way,
                 // is reported as cancel.
                 default:
-                    boolValueToSend = IDCANCEL;
+                    resultCode = IDCANCEL;
                     break;
             }
 
-            replies.Write(boolValueToSend);
+            replies.Write(resultCode);
         }
 
         [MessageHandlerEx]

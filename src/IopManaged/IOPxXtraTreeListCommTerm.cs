@@ -240,7 +240,7 @@ namespace Autodesk.IopManaged
         void SetNodeVisible(UInt64 handle, int index, bool visible) { _safe_call_tree(handle, (_tree) => { _tree.SetNodeVisible(index, visible); }); }
 
         [MessageHandlerEx]
-        void SetDelimiter(UInt64 handle, string delimeter) { _safe_call_tree(handle, (_tree) => { _tree.SetDelimiter(delimeter); }); }
+        void SetDelimiter(UInt64 handle, string delimiter) { _safe_call_tree(handle, (_tree) => { _tree.SetDelimiter(delimiter); }); }
 
         [MessageHandlerEx]
         void SetKeyFieldName(UInt64 handle, string keyFieldName) { _safe_call_tree(handle, (_tree) => { _tree.SetKeyFieldName(keyFieldName); }); }

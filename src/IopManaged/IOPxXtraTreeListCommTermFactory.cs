@@ -89,47 +89,47 @@ static class InputParametersEx
 	/// The field order must match the sender exactly. Any mismatch shifts every later read in the
 	/// message.
 	/// </summary>
-	public static CellInfo ReadCell(this BinaryReader pThis)
+	public static CellInfo ReadCell(this BinaryReader reader)
 	{
-		CellInfo m = new CellInfo();
-		m.Value = BufferService_Extension._ReadString(pThis);
-		m.ForeColor = pThis.ReadInt32();
-		m.BackColor = pThis.ReadInt32();
-		m.iPic = pThis.ReadInt32();
-		m.DisplayText = BufferService_Extension._ReadString(pThis); 
-		return m;
+		CellInfo cell = new CellInfo();
+		cell.Value = BufferService_Extension._ReadString(reader);
+		cell.ForeColor = reader.ReadInt32();
+		cell.BackColor = reader.ReadInt32();
+		cell.iPic = reader.ReadInt32();
+		cell.DisplayText = BufferService_Extension._ReadString(reader); 
+		return cell;
 	}
 
-	public static RowInfo ReadRow(this BinaryReader pThis)
+	public static RowInfo ReadRow(this BinaryReader reader)
 	{
-		RowInfo m = new RowInfo();
-		m.RowFont = BufferService_Extension._ReadString(pThis);
+		RowInfo row = new RowInfo();
+		row.RowFont = BufferService_Extension._ReadString(reader);
 		// The size arrives as a 32-bit integer and is widened to float, so fractional sizes cannot
 		// be transmitted.
-		m.RowFontSize = pThis.ReadInt32();
-		m.iSize = pThis.ReadInt32();
+		row.RowFontSize = reader.ReadInt32();
+		row.iSize = reader.ReadInt32();
 
 		// A negative count makes the array allocation throw. A zero count yields an empty row.
-		m.CellInfos = new CellInfo[m.iSize];
-		for (int i = 0; i < m.iSize; i++)
+		row.CellInfos = new CellInfo[row.iSize];
+		for (int i = 0; i < row.iSize; i++)
 		{
-			m.CellInfos[i] = ReadCell(pThis);
+			row.CellInfos[i] = ReadCell(reader);
 		}
 		// The tag is always sent as 64 bits. In a 32-bit process, a value outside the 32-bit range
 		// makes the IntPtr constructor throw.
-		m.lNodeTag = new IntPtr(pThis.ReadInt64());
-		return m;
+		row.lNodeTag = new IntPtr(reader.ReadInt64());
+		return row;
 	}
 
 	/// <summary>
 	/// Sends edges rather than a size. For example, X=10 and Width=30 write 10 as the left edge and
 	/// 40 as the right edge.
 	/// </summary>
-	public static void WriteRect(this BinaryWriter pThis, Rect rc)
+	public static void WriteRect(this BinaryWriter writer, Rect rc)
 	{
-		pThis.Write(rc.X);
-		pThis.Write(rc.Y);
-		pThis.Write(rc.X + rc.Width);
-		pThis.Write(rc.Y + rc.Height);
+		writer.Write(rc.X);
+		writer.Write(rc.Y);
+		writer.Write(rc.X + rc.Width);
+		writer.Write(rc.Y + rc.Height);
 	}
 }
