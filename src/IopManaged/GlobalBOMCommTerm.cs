@@ -411,7 +411,7 @@ namespace Autodesk.IopManaged
             // The input is a 32-bit count followed by that many 32-bit item ids; the same count is
             // also passed to the editor next to the array.
             int iSize = inputs.ReadInt32();
-            var viewItems = new System.Collections.Generic.List<int>(iSize);
+            var viewItems = new List<int>(iSize);
             for (int i = 0; i < iSize; i++)
             {
                 viewItems.Add(inputs.ReadInt32());
@@ -459,7 +459,7 @@ namespace Autodesk.IopManaged
             // and importance, read in that order.
             int iSize = inputs.ReadInt32();
 
-            var viewItems = new System.Collections.Generic.List<int>(iSize);
+            var viewItems = new List<int>(iSize);
             for (int i = 0; i < iSize; i++)
             {
                 viewItems.Add(inputs.ReadInt32());
@@ -474,8 +474,7 @@ namespace Autodesk.IopManaged
         void LayoutChanged(int viewIndex, BinaryWriter replies)
         {
             ArgumentNullException.ThrowIfNull(_curCtrl, nameof(_curCtrl));
-            bool bDelete = false;
-            bool retVal = _curCtrl.Editor.viewLayoutChanged(viewIndex, out bDelete);
+            bool retVal = _curCtrl.Editor.viewLayoutChanged(viewIndex, out bool bDelete);
             // Two booleans are written: whether the layout changed, then the delete flag set by
             // the editor.
             replies.Write(retVal);

@@ -101,10 +101,9 @@ namespace Autodesk.IopManaged
         private void DoModal(BinaryWriter replies)
         {
             ArgumentNullException.ThrowIfNull(_dlg, nameof(_dlg));
-            DialogResult result;
             // ShowDialog blocks until the user closes the dialog, so the reply is written only
             // after that.
-            result = _dlg.ShowDialog();
+            DialogResult result = _dlg.ShowDialog();
 
             int resultCode = IDCANCEL;
             switch (result)

@@ -57,9 +57,7 @@ namespace Autodesk.IopManaged
             // The handle is the map key; a second control with the same handle would replace the
             // first entry, and the first control would keep its subscription.
             UInt64 handle = (UInt64)tree.GetHandle();
-            // The handle is read again here rather than reusing the value above, so both must
-            // agree for the reply to match the key.
-            _trees[(UInt64)tree.GetHandle()] = tree;
+            _trees[handle] = tree;
             output.Write(handle);
         }
         [MessageHandlerEx]
@@ -101,7 +99,7 @@ namespace Autodesk.IopManaged
             _safe_call_tree(handle, (_tree) => {
                 RowInfo rowInfo = InputParametersEx.ReadRow(inputs);
                 int index = inputs.ReadInt32();
-                int rowId = _tree.AddNodeEx((_RowInfo)rowInfo, index);
+                int rowId = _tree.AddNodeEx(rowInfo, index);
                 replies.Write(rowId);
             });
         }
@@ -121,7 +119,7 @@ namespace Autodesk.IopManaged
         /// it back the other way.
         /// </summary>
         [MessageHandlerEx]
-        void GetNodeTag(UInt64 handle, int row, BinaryWriter replies) { _safe_call_tree(handle, (_tree) => { Int64 tag = ((IntPtr)_tree.GetNodeTag(row)).ToInt64(); replies.Write(tag); }); }
+        void GetNodeTag(UInt64 handle, int row, BinaryWriter replies) { _safe_call_tree(handle, (_tree) => { Int64 tag = _tree.GetNodeTag(row).ToInt64(); replies.Write(tag); }); }
 
         [MessageHandlerEx]
         void GetNodeIdByKeyValue(UInt64 handle, string keyValue, BinaryWriter replies) { _safe_call_tree(handle, (_tree) => { int nodeId = _tree.GetNodeIdByKeyValue(keyValue); replies.Write(nodeId); }); }
